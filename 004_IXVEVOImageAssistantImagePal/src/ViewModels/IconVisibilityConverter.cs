@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.Linq;
+using System.Windows;
+using System.Windows.Data;
+
+namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
+{
+    public sealed class IconVisibilityConverter : IValueConverter
+    {
+        enum Parameter
+        {
+            NotSet,
+            MissingDrivers,
+            OutOfDateDrivers,
+            MissingDriversCritical,
+            OutOfDateDriversCritical,
+            MissingSoftware,
+            OutOfDateSoftware,
+            MissingSoftwareCritical,
+            OutOfDateSoftwareCritical,
+            OutOfDateFirmware,
+            MissingFirmware,
+            OutOfDateFirmwareCritical,
+            MissingFirmwareCritical
+        }
+
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            Parameter p = Parameter.NotSet;
+            int cnt = 0;
+
+            if (parameter != null)
+            {
+                p = (Parameter)Enum.Parse(typeof(Parameter), (string)parameter);
+            }
+
+            ObservableCollection<Recommendation> x = value as ObservableCollection<Recommendation>;
+
+            if (x != null)
+            {
+                IEnumerable<Recommendation> y = new List<Recommendation>();
+
+                switch (p)
+                {
+                    case Parameter.MissingDrivers:
+                    case Parameter.OutOfDateDrivers:
+                    case Parameter.MissingDriversCritical:
+                    case Parameter.OutOfDateDriversCritical:
+                        y = x.Where(r => r.CategoryInt == RecommendationCategory.Drivers);
+                        break;
+                    case Parameter.MissingSoftware:
+                    case Parameter.OutOfDateSoftware:
+                    case Parameter.MissingSoftwareCritical:
+                    case Parameter.OutOfDateSoftwareCritical:
+                        y = x.Where(r => r.CategoryInt == RecommendationCategory.Software);
+                        break;
+                    case Parameter.OutOfDateFirmware:
+                    case Parameter.MissingFirmware:
+                    case Parameter.OutOfDateFirmwareCritical:
+                    case Parameter.MissingFirmwareCritical:
+                        y = x.Where(r => r.CategoryInt == RecommendationCategory.Firmware);
+                        break;
+                }
+
+                switch (p)
+                {
+                    case Parameter.MissingDrivers:
+                    case Parameter.MissingSoftware:
+                    case Parameter.MissingFirmware:
+                        cnt = y.Count(r => (r.ImageId == CompareResultType.YellowBang || r.ImageId == CompareResultType.YellowBang || r.ImageId == CompareResultType.OnlyInBase) && r.RecommendationType == RecommendationType.AddRecommended);
+                        break;
+
+                    case Parameter.MissingDriversCritical:
+                    case Parameter.MissingSoftwareCritical:
+                    case Parameter.MissingFirmwareCritical:
+                        cnt = y.Count(r => (r.ImageId == CompareResultType.YellowBang || r.ImageId == CompareResultType.YellowBang || r.ImageId == CompareResultType.OnlyInBase) && r.RecommendationType == RecommendationType.AddCritical);
+                        break;
+
+                    case Parameter.OutOfDateDrivers:
+                    case Parameter.OutOfDateSoftware:
+                    case Parameter.OutOfDateFirmware:
+                        cnt = y.Count(r => r.ImageId == CompareResultType.OutOfDate && r.RecommendationType == RecommendationType.UpdateRecommended);
+                        break;
+
+                    case Parameter.OutOfDateDriversCritical:
+                    case Parameter.OutOfDateSoftwareCritical:
+                    case Parameter.OutOfDateFirmwareCritical:
+                        cnt = y.Count(r => r.ImageId == CompareResultType.OutOfDate && r.RecommendationType == RecommendationType.UpdateCritical);
+                        break;
+                }
+            }
+
+            return (cnt > 0) ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
+
+}
