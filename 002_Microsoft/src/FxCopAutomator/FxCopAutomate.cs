@@ -122,7 +122,7 @@ namespace FxCopAutomator
             // Configure the process using the StartInfo properties.
             using (Process myProcess = new Process())
             {
-                ProcessStartInfo pi = new ProcessStartInfo("\"" + workingFxCopPath + "\"", argument);
+                ProcessStartInfo pi = new ProcessStartInfo(workingFxCopPath, argument);
                 pi.RedirectStandardOutput = false;
                 pi.UseShellExecute = false;
                 pi.CreateNoWindow = true;

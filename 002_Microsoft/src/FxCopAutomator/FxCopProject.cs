@@ -65,17 +65,23 @@ namespace FxCopAutomator
                     throw new ArgumentNullException("outStream");
                 }
                 FxCopProject.m_fileName = fs.Name;
-                using (FileStream inputFile = new FileStream(sourceFile, FileMode.Open))
-                {
-                    if (inputFile == null)
-                    {
-                        throw new ArgumentNullException("inStream");
-                    }
-                    CopyStream(inputFile, fs);
-                }
+                XmlDocument template = new XmlDocument();
+                template.Load(sourceFile);
                 using (FxCopXmlTextWriter writer = new FxCopXmlTextWriter(fs, Encoding.UTF8))
                 {
+                    writer.Formatting = Formatting.Indented;
+                    writer.WriteStartDocument();
+                    writer.WriteStartElement(template.DocumentElement.Name);
+                    foreach (XmlAttribute attribute in template.DocumentElement.Attributes)
+                    {
+                        attribute.WriteTo(writer);
+                    }
+                    foreach (XmlNode node in template.DocumentElement.ChildNodes)
+                    {
+                        node.WriteTo(writer);
+                    }
                     OutputTargets(targets, writer);
+                    writer.WriteEndElement();
                     writer.WriteWhitespace(Environment.NewLine);
                     writer.Flush();
                 }
