@@ -18,7 +18,9 @@ namespace Microsoft.Introspector
         Deprecated = 1,
         NotImplemented = 2,
         NeedsGuidance = 3,
-        Production = 4
+        Production = 4,
+        NotDone = 5,
+        MoreBetaTesting = 6
     }
 
     public enum MessageSeverity

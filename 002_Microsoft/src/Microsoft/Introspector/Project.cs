@@ -24,7 +24,7 @@ namespace Microsoft.Introspector
         public const int MaxFiles = 5000;                        //Respect the file count and we will be normal
         public bool OutputReport = true;
         public bool AnalyzeMicrosoftAssemblies;
-        public string CheckListDllPath = @"." + '\\' + CHECKLIST_FOLDER;
+        public string CheckListDllPath = System.IO.Path.Combine(".", CHECKLIST_FOLDER);
         public string Path;
         public string Title;
         public bool TracingEnabled;
@@ -1026,7 +1026,7 @@ namespace Microsoft.Introspector
         {
             for (int i = 0; i < projectFiles.Count; i++)
             {
-                if (projectFiles[i].FilePath.EndsWith((projectFile.FilePath.Substring(projectFile.FilePath.LastIndexOf(@"\") + 1))))
+                if (projectFiles[i].FilePath.EndsWith(System.IO.Path.GetFileName(projectFile.FilePath)))
                     return true;
             }
 
@@ -2929,7 +2929,7 @@ namespace Microsoft.Introspector
 
         public string GetPagePathFromTypeNode(TypeNode t)
         {
-            return (this.Path + (t.FullName.Substring(t.FullName.IndexOf(".")).Replace(".", "\\") + ".aspx"));
+            return (this.Path + (t.FullName.Substring(t.FullName.IndexOf(".")).Replace('.', System.IO.Path.DirectorySeparatorChar) + ".aspx"));
         }
 
         public static string MakeURL(string path)
@@ -3823,7 +3823,7 @@ namespace Microsoft.Introspector
 
             foreach (ProjectFile p in this.projectFiles)
             {
-                if (p.FilePath.Substring(p.FilePath.LastIndexOf(@"\") + 1) == comWrapper)
+                if (System.IO.Path.GetFileName(p.FilePath) == comWrapper)
                     return p.FilePath;
             }
             return null;

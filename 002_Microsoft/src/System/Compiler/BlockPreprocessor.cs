@@ -1,7 +1,6 @@
 namespace System.Compiler
 {
     using System;
-    using System.Compiler.Metadata;
     using System.Diagnostics.CodeAnalysis;
 
     internal class BlockPreprocessor : BaseRewritingVisitor
@@ -33,7 +32,7 @@ namespace System.Compiler
                             mb.BoundMember = p;
                             mb.Type = m.Parameters[0].Type;
 
-                            return new AssignmentStatement(mb, call.Operands[0]);
+                            return new AssignmentStatement(mb, call.Operands[0]) { SourceContext = statement.SourceContext };
                         }
                         else
                         {
@@ -46,7 +45,7 @@ namespace System.Compiler
 
                                 return new AssignmentStatement(
                                     new Indexer2(mb.TargetObject, p, operands, m.Parameters[n].Type),
-                                    call.Operands[n]);
+                                    call.Operands[n]) { SourceContext = statement.SourceContext };
                             }
                         }
                     }
@@ -67,7 +66,7 @@ namespace System.Compiler
 
 
                             mb.TargetObject = null;
-                            return new AssignmentStatement(lhs, new Construct(mb, call.Operands, m.DeclaringType));
+                            return new AssignmentStatement(lhs, new Construct(mb, call.Operands, m.DeclaringType)) { SourceContext = statement.SourceContext };
                         }
                     }
                 }

@@ -297,8 +297,8 @@ namespace System.Compiler {
           AddressDereference/*!*/ a = (AddressDereference)expr;
           return IsPop(a.Address);
         case NodeType.Indexer:
-          Indexer2/*!*/ indexer = (Indexer2)expr;
-          if (!IsPop(indexer.Object))
+          Indexer2 indexer = expr as Indexer2;
+          if (indexer == null || !IsPop(indexer.Object))
             return false;
           boundMember = indexer.Property;
           return true;
