@@ -199,6 +199,12 @@ namespace System.Compiler {
       this.IsUnsafe = false;
     }
 
+    /// <summary>The declaring type's full name and the method's name, without parameters (the Decompiler compares
+    /// it with "System.Runtime.CompilerServices.RuntimeHelpers.InitializeArray").</summary>
+    public override string ToString() {
+      return (this.DeclaringType == null ? "" : this.DeclaringType.FullName + ".") + (this.Name == null ? "" : this.Name.Name);
+    }
+
     public override string FullName {
       get {
         StringBuilder sb = new StringBuilder();
