@@ -91,6 +91,7 @@ namespace IXVEVO.ImageAssistant.ImagePal
                     Logger.Default.WriteLine(msg);
                     WmiProviderHelper.WriteBeforeExit();
                     Current.Shutdown((int)res);
+                    return;
                 }
 
                 if (ImagePal.Properties.Settings.Default.UseBIOSPwdEnv && AppParam.IPC != null) //Use password from a environment variable
@@ -110,6 +111,7 @@ namespace IXVEVO.ImageAssistant.ImagePal
                 Logger.Default.WriteLine(msg);
                 WmiProviderHelper.WriteBeforeExit();
                 Current.Shutdown((int)res);
+                return;
             }
 
             // Display Main UI (if not launched with silent switch)...

@@ -46,7 +46,7 @@ namespace System.Compiler {
     }
 
     private Block Parse() {
-      var instructions = this.body.Instructions;
+      Mono.Collections.Generic.Collection<Cil.Instruction> instructions = this.body.Instructions;
       this.FindBlocks();
       this.ReadSequencePoints();
       StatementList blockList = new StatementList(this.blocks.Count);

@@ -97,7 +97,7 @@ namespace System.Compiler {
           this.Emit(new Return());
           return;
         case Cil.Code.Newobj:
-          this.ParseNewObject((Cecil.MethodReference)operand, instruction);
+          this.ParseNewObject((Cecil.MethodReference)operand);
           return;
         case Cil.Code.Ret:
           if (this.definition.ReturnType.MetadataType == Cecil.MetadataType.Void)
@@ -231,8 +231,8 @@ namespace System.Compiler {
         case Cil.Code.Conv_Ovf_U_Un: this.Convert(NodeType.Conv_Ovf_U_Un, t => t.UIntPtr); return;
 
         // types
-        case Cil.Code.Castclass: this.TypeTest(NodeType.Castclass, (Cecil.TypeReference)operand, false); return;
-        case Cil.Code.Isinst: this.TypeTest(NodeType.Isinst, (Cecil.TypeReference)operand, false); return;
+        case Cil.Code.Castclass: this.TypeTest(NodeType.Castclass, (Cecil.TypeReference)operand); return;
+        case Cil.Code.Isinst: this.TypeTest(NodeType.Isinst, (Cecil.TypeReference)operand); return;
         case Cil.Code.Box:
           e1 = this.PopOperand();
           this.Push(new BinaryExpression(e1, this.TypeLiteral((Cecil.TypeReference)operand), NodeType.Box, this.SystemType(t => t.Object)));
@@ -242,7 +242,7 @@ namespace System.Compiler {
           this.Push(new BinaryExpression(e1, this.TypeLiteral((Cecil.TypeReference)operand), NodeType.Unbox,
             this.TypeOf(new Cecil.ByReferenceType((Cecil.TypeReference)operand))));
           return;
-        case Cil.Code.Unbox_Any: this.TypeTest(NodeType.UnboxAny, (Cecil.TypeReference)operand, false); return;
+        case Cil.Code.Unbox_Any: this.TypeTest(NodeType.UnboxAny, (Cecil.TypeReference)operand); return;
         case Cil.Code.Refanyval:
           e1 = this.PopOperand();
           this.Push(new BinaryExpression(e1, this.TypeLiteral((Cecil.TypeReference)operand), NodeType.Refanyval,
@@ -480,7 +480,7 @@ namespace System.Compiler {
       return new Literal(this.TypeOf(type), SystemTypes.Type);
     }
 
-    private void TypeTest(NodeType nodeType, Cecil.TypeReference type, bool unused) {
+    private void TypeTest(NodeType nodeType, Cecil.TypeReference type) {
       Expression e1 = this.PopOperand();
       this.Push(new BinaryExpression(e1, this.TypeLiteral(type), nodeType, this.TypeOf(type)));
     }
@@ -543,7 +543,6 @@ namespace System.Compiler {
     }
 
     private Branch ParseBranch(Cil.Instruction instruction, Expression condition) {
-      Cil.Code code = instruction.OpCode.Code;
       Branch branch = new Branch(condition, this.BlockAt((Cil.Instruction)instruction.Operand));
       branch.ShortOffset = instruction.OpCode.OperandType == Cil.OperandType.ShortInlineBrTarget;
       this.Emit(branch);
@@ -572,7 +571,7 @@ namespace System.Compiler {
       Expression pointer = this.PopOperand();
       ExpressionList operands = this.PopOperands(site.Parameters.Count);
       Expression target = site.HasThis && !site.ExplicitThis ? this.PopOperand() : null;
-      MemberBinding binding = new MemberBinding(target, BodyParser.FunctionPointerOf(this, site));
+      MemberBinding binding = new MemberBinding(target, this.FunctionPointerOf(site));
       binding.Type = this.TypeOf(site.ReturnType);
       ExpressionList all = new ExpressionList(operands.Count + 1);
       foreach (Expression operand in operands) all.Add(operand);
@@ -585,7 +584,7 @@ namespace System.Compiler {
         this.Push(call);
     }
 
-    private void ParseNewObject(Cecil.MethodReference reference, Cil.Instruction instruction) {
+    private void ParseNewObject(Cecil.MethodReference reference) {
       Method constructor = this.MethodOf(reference);
       ExpressionList operands = this.PopOperands(reference.Parameters.Count);
       this.TypeOperands(operands, constructor);

@@ -29,11 +29,11 @@ namespace System.Compiler {
       return type.GetReferenceType();
     }
 
-    private static TypeNode FunctionPointerOf(BodyParser parser, Cecil.CallSite site) {
+    private TypeNode FunctionPointerOf(Cecil.CallSite site) {
       TypeNodeList parameterTypes = new TypeNodeList();
       foreach (Cecil.ParameterDefinition parameter in site.Parameters)
-        parameterTypes.Add(parser.TypeOf(parameter.ParameterType));
-      return new FunctionPointer(parameterTypes, parser.TypeOf(site.ReturnType));
+        parameterTypes.Add(this.TypeOf(parameter.ParameterType));
+      return new FunctionPointer(parameterTypes, this.TypeOf(site.ReturnType));
     }
 
     private TypeNode TypeOf(Cecil.TypeReference type) {

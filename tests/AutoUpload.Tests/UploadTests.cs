@@ -82,18 +82,27 @@ namespace AutoUpload.Tests
 
         private int RunAutoUpload(string password)
         {
+            // Mono 6.8 can crash while it exits, when its timer thread is aborted in the middle of a sort (exit code 1,
+            // "Timer+Scheduler" in the trace). That is the runtime's fault, not AutoUpload's: such a run is made once more.
             string exe = Path.Combine(Path.GetDirectoryName(typeof(UploadTests).Assembly.Location), "AutoUpload.exe");
-            var start = new ProcessStartInfo("mono", $"\"{exe}\" report.zip operator {password}") { WorkingDirectory = folder, UseShellExecute = false };
-            start.EnvironmentVariables["UPLOAD_PORTAL_PORT"] = port.ToString();
-            using (Process process = Process.Start(start))
+            string errors = Path.Combine(folder, "stderr.txt");
+            for (int attempt = 1; ; attempt++)
             {
-                if (!process.WaitForExit(180000))
+                var start = new ProcessStartInfo("bash", $"-c 'exec mono \"{exe}\" report.zip operator {password} 2>\"{errors}\"'") { WorkingDirectory = folder, UseShellExecute = false };
+                start.EnvironmentVariables["UPLOAD_PORTAL_PORT"] = port.ToString();
+                using (Process process = Process.Start(start))
                 {
-                    process.Kill();
-                }
+                    if (!process.WaitForExit(180000))
+                    {
+                        process.Kill();
+                    }
 
-                process.WaitForExit();
-                return process.ExitCode;
+                    process.WaitForExit();
+                    if (process.ExitCode != 1 || attempt > 1 || !File.ReadAllText(errors).Contains("Timer+Scheduler"))
+                    {
+                        return process.ExitCode;
+                    }
+                }
             }
         }
     }

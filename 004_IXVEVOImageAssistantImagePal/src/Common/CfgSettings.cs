@@ -4,7 +4,6 @@ using IXVEVO.ImageAssistant.ImagePal.Interfaces;
 using IXVEVO.ImageAssistant.ImagePal.Models;
 using IXVEVO.ImageAssistant.ImagePal.Properties;
 using IXVEVO.ImageAssistant.ImagePal.ViewModels;
-using IXVEVO.ImageAssistant.ImagePal.Views.Settings;
 using System;
 using System.Collections;
 using System.Configuration;
@@ -684,7 +683,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
         }
 
         //use this for the file logger facility
-        public bool GetReportFolder(out string sReportFolder, bool useEffectiveDownloadFolder, bool createFolderPath = true, string effectiveDownloadFolder = null)
+        public bool GetReportFolder(out string sReportFolder, bool useEffectiveDownloadFolder = false, bool createFolderPath = true, string effectiveDownloadFolder = null)
         {
             bool retVal = true;
 

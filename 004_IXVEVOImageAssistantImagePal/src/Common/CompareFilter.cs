@@ -31,14 +31,14 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
 			YellowBang = false;
 		}
 
-		public string Generate(object sender)
+		public string Generate(object sender = null)
 		{
-			var inTargetText = "CompareResultType = " + (int) CompareResultType.InRefImageNotInTarget;
-			var InBaseText = "CompareResultType = " + (int) CompareResultType.InTargetNotInRefImage;
-			var bothSameText = "CompareResultType = " + (int) CompareResultType.InTargetSameInRefImage;
-			var bothDiffText = "CompareResultType = " + (int) CompareResultType.InTargetDiffInRefImage;
-			var outOfDateText = "CompareResultType = " + (int) CompareResultType.VersionLess;
-			var yellowBangText = "CompareResultType = " + (int) CompareResultType.ProblemDevice;
+			var inTargetText = "CompareResultType = " + (int) CompareResultType.OnlyInTarget;
+			var InBaseText = "CompareResultType = " + (int) CompareResultType.OnlyInBase;
+			var bothSameText = "CompareResultType = " + (int) CompareResultType.BothSame;
+			var bothDiffText = "CompareResultType = " + (int) CompareResultType.BothDiff;
+			var outOfDateText = "CompareResultType = " + (int) CompareResultType.OutOfDate;
+			var yellowBangText = "CompareResultType = " + (int) CompareResultType.YellowBang;
 			var anyme = "CompareResultType <> " + (int) CompareResultType.None;
 			var baseVersionLessText = "CompareResultType = " + (int) CompareResultType.BaseVersionLess;
 

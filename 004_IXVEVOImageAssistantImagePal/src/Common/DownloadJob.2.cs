@@ -12,10 +12,8 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using IXVEVO.ImageAssistant.ImagePal.Models;
-using IXVEVO.ImageAssistant.Interface;
-using IXVEVO.ImageAssistant.ImagePal.ViewModels.Solutions;
+using static IXVEVO.ImageAssistant.ImagePal.ViewModels.Solutions;
 using IXVEVO.ImageAssistant.ImagePal.Views;
-using IXVEVO.ManageabilityMgr;
 /////////////////////////////////////////////////////////////////////////
 // 
 // Title:		Download Job Class
@@ -282,7 +280,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
                     totalCount %= bytesPerPercent;
                 }
                 outStream.Write(readBytes, 0, byteCount);
-                ReportProgress(currentPercent);
+                ReportProgress(currentPercent, null);
                 if (CancellationPending)
                 {
                     WorkEventArgs.Cancel = true;

@@ -9,7 +9,6 @@ using System.Threading;
 using IXVEVO.ImageAssistant.ImagePal.Models;
 using IXVEVO.ImageAssistant.ImagePal.Properties;
 using IXVEVO.ImageAssistant.ImagePal.Resources;
-using IXVEVO.ImageAssistant.ImagePal.Utils;
 using IXVEVO.ImageAssistant.ImagePal.ViewModels;
 using static IXVEVO.ImageAssistant.ImagePal.ViewModels.Solutions;
 using IXVEVO.ImageAssistant.ImagePal.Views;
@@ -137,7 +136,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
                 downloadedRecommendation.Add(recommendation);
             }
 
-            SolutionSoftpaq sol = recommendation.GetSolution();
+            SolutionSoftpaq sol = Solutions.GetSolution(recommendation);
 
             if (sol != null)
             {
@@ -192,8 +191,8 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
                 var solIds = new HashSet<string>();
                 foreach (var rec in pendingDownloadRecommendations)
                 {
-                    var sol = rec.GetSolution();
-                    if (sol != null && sol.Type == PackageType.SoftPaq &&
+                    var sol = Solutions.GetSolution(rec);
+                    if (sol != null && sol.Type == Solution.SolutionType.Softpaq &&
                             sol.Info != null && !string.IsNullOrEmpty(sol.Info.Id))
                     {
                         // this downloading softpaq may be the same as one of those alreay in the list
@@ -234,7 +233,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
             {
                 if (r.IsSelected)
                 {
-                    SolutionSoftpaq sol = r.GetSolution();
+                    SolutionSoftpaq sol = Solutions.GetSolution(r);
                     if (sol != null)
                         sol.SoftpaqExtracted = false;
                 }
@@ -338,7 +337,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
                 ReportProgress(OverallProgressSoFar * 100 / OverallProgressTotal, curMsg);
                 Utilities.SendNoninteractiveProgressMessage(curMsg, _noninteractiveProgressStepSize);
 
-                SolutionSoftpaq sol = recommendation.GetSolution();
+                SolutionSoftpaq sol = Solutions.GetSolution(recommendation);
                 if (sol != null)
                 {
                     if (sol.Info != null && !string.IsNullOrEmpty(sol.Info.Id))
@@ -396,7 +395,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
                         break;
                     }
 
-                    solution = r.GetSolution();
+                    solution = Solutions.GetSolution(r);
                     string curMsg = string.Format(Strings.INSTALLING_SOLUTION_FMT, r.Component);
 
                     if (solution != null && !string.IsNullOrEmpty(solution.DownloadedPath) && !string.IsNullOrEmpty(solution.UnpackFolderPath) && !processed.Contains(solution.Info.Id.ToLower()))
@@ -756,7 +755,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
             LastError = string.Empty;
             ErrorCode = ErrorEnum.ERROR_NO_ERROR;
 
-            if (sol.Type != PackageType.SoftPaq || sol.HasDownloadDelegate)
+            if (sol.Type != Solution.SolutionType.Softpaq || sol.HasDownloadDelegate)
             {
                 if (retry == 0)
                 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using IXVEVO.ManageabilityAPI.Core;
 
 namespace IXVEVO.ImageAssistant.ImagePal.Common
 {

@@ -4,10 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;
 
-using IXVEVO.ImageAssistant.ImagePal.Cmds;
 using IXVEVO.ImageAssistant.ImagePal.ViewModels;
 using IXVEVO.ImageAssistant.ImagePal.Resources;
-using IXVEVO.ImageAssistant.ImagePal.Common.UI;
 using IXVEVO.ImageAssistant.ImagePal.Common.TR;
 
 namespace IXVEVO.ImageAssistant.ImagePal.Common

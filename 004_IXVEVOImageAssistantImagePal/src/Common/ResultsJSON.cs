@@ -1,6 +1,5 @@
 using IXVEVO.ImageAssistant.ImagePal.Common.TR;
 using IXVEVO.ImageAssistant.ImagePal.ViewModels;
-using IXVEVO.ManageabilityAPI.Core;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

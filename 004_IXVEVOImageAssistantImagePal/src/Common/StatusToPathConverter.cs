@@ -53,8 +53,8 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
         private Geometry GetOnlyCriticalIcon(int status)
         {
             Geometry path = null;
-            if (status == (int)Constants.CVAState.FRIENDLY_WARNING
-               || status == (int)Constants.CVAState.CRITICAL
+            if (status == (int)CommLib.Constants.CVAState.FRIENDLY_WARNING
+               || status == (int)CommLib.Constants.CVAState.CRITICAL
                || status == (int)Hardware.HardwareCodeChecker.CVAState.OTHER)
             {
                 path = (Geometry)Application.Current.MainWindow.TryFindResource("Warning");
@@ -64,8 +64,8 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
         private Geometry GetCircleWarningIcon(int status)
         {
             Geometry path = null;
-            if (status == (int)Constants.CVAState.FRIENDLY_WARNING
-               || status == (int)Constants.CVAState.CRITICAL
+            if (status == (int)CommLib.Constants.CVAState.FRIENDLY_WARNING
+               || status == (int)CommLib.Constants.CVAState.CRITICAL
                || status == (int)Hardware.HardwareCodeChecker.CVAState.OTHER)
             {
                 path = (Geometry)Application.Current.MainWindow.TryFindResource("CircleWarningIcon");
@@ -76,8 +76,8 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
         private Geometry GetCircleOrCriticalIcon(int status)
         {
             Geometry path =null ;
-            if (status == (int)Constants.CVAState.FRIENDLY_WARNING
-               || status == (int)Constants.CVAState.CRITICAL
+            if (status == (int)CommLib.Constants.CVAState.FRIENDLY_WARNING
+               || status == (int)CommLib.Constants.CVAState.CRITICAL
                || status == (int)Hardware.HardwareCodeChecker.CVAState.OTHER)
             {
                 path = (Geometry)Application.Current.MainWindow.TryFindResource("Warning");
@@ -167,9 +167,9 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
 
         private SolidColorBrush GetCriticalColorBrush(int status, SolidColorBrush brush)
         {
-            if (status == (int)Constants.CVAState.FRIENDLY_WARNING
-                      || status == (int)Constants.CVAState.CRITICAL
-                      || status == (int)Constants.CVAState.WARNING)
+            if (status == (int)CommLib.Constants.CVAState.FRIENDLY_WARNING
+                      || status == (int)CommLib.Constants.CVAState.CRITICAL
+                      || status == (int)CommLib.Constants.CVAState.WARNING)
             {
                 brush = (SolidColorBrush)Application.Current.MainWindow.TryFindResource("WarningColor");
             }
@@ -180,12 +180,12 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
         {
             switch (status)
             {
-                case (int)Constants.CVAState.CRITICAL:
-                case (int)Constants.CVAState.WARNING:
-                case (int)Constants.CVAState.FRIENDLY_WARNING:
+                case (int)CommLib.Constants.CVAState.CRITICAL:
+                case (int)CommLib.Constants.CVAState.WARNING:
+                case (int)CommLib.Constants.CVAState.FRIENDLY_WARNING:
                     brush = (SolidColorBrush)Application.Current.MainWindow.TryFindResource("WarningColor");
                     break;
-                case (int)Constants.CVAState.OUTOFDATE:
+                case (int)CommLib.Constants.CVAState.OUTOFDATE:
 
                     brush = (SolidColorBrush)Application.Current.MainWindow.TryFindResource("OutOfDateColor");
                     break;
@@ -228,9 +228,9 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
 
         private SolidColorBrush GetCircleWarningBrush(int status, SolidColorBrush brush)
         {
-            if (status == (int)Constants.CVAState.FRIENDLY_WARNING
-                || status == (int)Constants.CVAState.CRITICAL
-                || status == (int)Constants.CVAState.WARNING)
+            if (status == (int)CommLib.Constants.CVAState.FRIENDLY_WARNING
+                || status == (int)CommLib.Constants.CVAState.CRITICAL
+                || status == (int)CommLib.Constants.CVAState.WARNING)
             {
                 brush = (SolidColorBrush)Application.Current.MainWindow.TryFindResource("PoorStatusColor");
             }

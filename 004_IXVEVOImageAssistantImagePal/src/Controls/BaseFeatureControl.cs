@@ -3,7 +3,6 @@ using System.ComponentModel;
 using IXVEVO.ImageAssistant.ImagePal.Contracts;
 using System.Windows.Controls;
 using IXVEVO.ImageAssistant.ImagePal.ViewModels;
-using IXVEVO.ImageAssistant.ImagePal.Commands;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace IXVEVO.ImageAssistant.ImagePal.Controls

@@ -258,7 +258,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Controls
                         {
                             if (rec.CheckBoxVisibility != Recommendation.CheckBoxVisibilityMode.Visible)
                             {
-                                if (rec.CheckBoxVisibility == Recommendation.CheckBoxVisibilityMode.Collapsed && rec.SolutionVisibility != Recommendation.SolutionVisibilityMode.Visible ||
+                                if (rec.CheckBoxVisibility == Recommendation.CheckBoxVisibilityMode.Auto && rec.SolutionVisibility != Visibility.Visible ||
                                     rec.CheckBoxVisibility == Recommendation.CheckBoxVisibilityMode.Hidden)
                                 {
                                     checkBox.IsChecked = false;

@@ -18,6 +18,7 @@ using UserControl = System.Windows.Controls.UserControl;
 using static System.Windows.Media.VisualTreeHelper;
 using static IXVEVO.ImageAssistant.ImagePal.Properties.Settings;
 using static IXVEVO.ImageAssistant.ImagePal.Resources.Strings;
+using IXVEVO.ImageAssistant.ImagePal.Common.TR;
 
 namespace IXVEVO.ImageAssistant.ImagePal.Controls
 {
@@ -328,7 +329,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Controls
             if (sender is CheckBox cb && cbSelectComponents != null)
             {
                 InCheckUncheckItem = true;
-                cbSelectComponents.Reset(createEvent: false);
+                cbSelectComponents.Reset(keepUpdateSelection: true);
                 CheckAllOrNone();
             }
         }
@@ -464,7 +465,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Controls
                         if (cbItemSelected != null)
                         {
                             if (o.CheckBoxVisibility != Recommendation.CheckBoxVisibilityMode.Visible &&
-                            (o.CheckBoxVisibility == Recommendation.CheckBoxVisibilityMode.Default && o.SolutionVisibility != Visibility.Visible) ||
+                            (o.CheckBoxVisibility == Recommendation.CheckBoxVisibilityMode.Auto && o.SolutionVisibility != Visibility.Visible) ||
                                 o.CheckBoxVisibility == Recommendation.CheckBoxVisibilityMode.Hidden)
                             {
                                 cbItemSelected.IsChecked = false;

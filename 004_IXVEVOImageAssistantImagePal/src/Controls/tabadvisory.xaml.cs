@@ -1,7 +1,7 @@
 using GalaSoft.MvvmLight.Messaging;
 using IXVEVO.ImageAssistant.ImagePal.Common;
 using IXVEVO.ImageAssistant.ImagePal.Common.TR;
-using IXVEVO.ImageAssistant.ImagePal.Common.TR.TRAdvisory;
+using static IXVEVO.ImageAssistant.ImagePal.Common.TR.TRAdvisory;
 using IXVEVO.ImageAssistant.ImagePal.ViewModels;
 using System.Windows;
 using System.Windows.Automation;

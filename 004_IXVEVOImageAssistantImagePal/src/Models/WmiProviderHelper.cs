@@ -5,7 +5,7 @@ using GalaSoft.MvvmLight.Messaging;
 using IXVEVO.ImageAssistant.ImagePal.Common;
 using IXVEVO.ImageAssistant.ImagePal.Common.TR;
 using IXVEVO.ImageAssistant.ImagePal.ViewModels;
-using IXVEVO.ImageAssistant.ImagePal.ViewModels.Solutions;
+using static IXVEVO.ImageAssistant.ImagePal.ViewModels.Solutions;
 
 namespace IXVEVO.ImageAssistant.ImagePal.Models
 {

@@ -165,7 +165,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Reports
                                             bool rebootRequired)
         {
             string res = string.Empty;
-            if (sol.InstallationStatus != ViewModels.Solution.InstallStatus.INSTALL_TO_BE_INSTALLED)
+            if (sol.InstallationStatus != ViewModels.Solution.InstallStatus.INSTALL_UNKNOWN)
             {
                 if (sol.InstallationStatus == ViewModels.Solution.InstallStatus.INSTALL_PREREQ_NOT_MET)
                 {
@@ -229,7 +229,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Reports
             int row = 0;
             foreach (var sol in solutions.OrderByDescending(i => i.TheRecommendation.InstallSequence))
             {
-                if (!string.IsNullOrEmpty(sol.Info.Id) && sol.InstallationStatus != ViewModels.Solution.InstallStatus.INSTALL_TO_BE_INSTALLED && !solutionIDs.Contains(sol.Info.Id.ToUpper()))
+                if (!string.IsNullOrEmpty(sol.Info.Id) && sol.InstallationStatus != ViewModels.Solution.InstallStatus.INSTALL_UNKNOWN && !solutionIDs.Contains(sol.Info.Id.ToUpper()))
                 {
                     bool successful;
                     bool rebootRequired;
@@ -287,7 +287,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Reports
             var analysedCustoms = new List<ViewModels.SolutionSoftpaq>();
             foreach (var sol in successfullyDownloaded)
             {
-                if (sol.Type != ViewModels.Solution.SolutionType.REAL || sol.HasCreateReportDelegate)
+                if (sol.Type != ViewModels.Solution.SolutionType.Softpaq || sol.HasCreateReportDelegate)
                 {
                     sol.Report(this);
                     analysedCustoms.Add(sol);
@@ -447,7 +447,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Reports
             foreach (var sol in solutions)
             {
                 if (!string.IsNullOrEmpty(sol.Info.Id) && !solutionIDs.Contains(sol.Info.Id.ToUpper()) &&
-                    sol.Type == ViewModels.Solution.SolutionType.REAL)
+                    sol.Type == ViewModels.Solution.SolutionType.Softpaq)
                 {
 
                     var comps = ComponentsFromSolution(sol, solutions);

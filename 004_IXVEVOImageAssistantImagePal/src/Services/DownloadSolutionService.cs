@@ -5,7 +5,7 @@ using System.Windows;
 using IXVEVO.ImageAssistant.ImagePal.Common;
 using IXVEVO.ImageAssistant.ImagePal.Interfaces;
 using IXVEVO.ImageAssistant.ImagePal.ViewModels;
-using IXVEVO.ImageAssistant.ImagePal.ViewModels.Solutions;
+using static IXVEVO.ImageAssistant.ImagePal.ViewModels.Solutions;
 using IXVEVO.ImageAssistant.ImagePal.Views;
 using Strings=IXVEVO.ImageAssistant.ImagePal.Resources.Strings;
 using TR=IXVEVO.ImageAssistant.ImagePal.Common.TR;

@@ -5,7 +5,7 @@ using System.Windows;
 using IXVEVO.ImageAssistant.ImagePal.Common;
 using IXVEVO.ImageAssistant.ImagePal.Resources;
 using IXVEVO.ImageAssistant.ImagePal.ViewModels;
-using IXVEVO.ImageAssistant.ImagePal.ViewModels.Solutions;
+using static IXVEVO.ImageAssistant.ImagePal.ViewModels.Solutions;
 using IXVEVO.ImageAssistant.ImagePal.Views;
 
 namespace IXVEVO.ImageAssistant.ImagePal.Services

@@ -1,12 +1,13 @@
 using IXVEVO.ImageAssistant.ImagePal.Common;
 using IXVEVO.ImageAssistant.ImagePal.Common.TR;
-using Solutions;
+using static IXVEVO.ImageAssistant.ImagePal.ViewModels.Solutions;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
 using s = IXVEVO.ImageAssistant.ImagePal.Properties.Settings;
+using TR = IXVEVO.ImageAssistant.ImagePal.Common.TR;
 
 namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 {
@@ -451,7 +452,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                     else if (tokens.Length > 2)
                     {
                         // the user typed in the scheme so we omit the user's typing
-                        s.Default.FTPURL = "ftp:" + string.Join(string.Empty, (from s in tokens.Skip(2) select s).ToArray());
+                        s.Default.FTPURL = "ftp:" + string.Join(":", (from s in tokens.Skip(2) select s).ToArray());
                     }
 
                     if (!s.Default.FTPURL.EndsWith("/"))
@@ -472,7 +473,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                     else if (tokens.Length > 2)
                     {
                         // the user typed in the http:// or https:// so we omit the user's typing
-                        s.Default.HTTPURL2 = "https:" + string.Join(string.Empty, (from s in tokens.Skip(2) select s).ToArray());
+                        s.Default.HTTPURL2 = "https:" + string.Join(":", (from s in tokens.Skip(2) select s).ToArray());
                     }
 
                     if (!s.Default.HTTPURL2.EndsWith("/"))

@@ -10,8 +10,6 @@ using GalaSoft.MvvmLight.Messaging;
 
 using IXVEVO.ImageAssistant.ImagePal.Common.TR;
 using IXVEVO.ImageAssistant.ImagePal.Models;
-using IXVEVO.ImageAssistant.ImagePal.Models.ProductList62;
-using IXVEVO.ImageAssistant.ImagePal.Models.SystemInfo;
 
 using Logger = IXVEVO.ImageAssistant.ImagePal.Common.Logger;
 

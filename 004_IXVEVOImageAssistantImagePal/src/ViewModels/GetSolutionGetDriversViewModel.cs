@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using IXVEVO.ImageAssistant.ImagePal.Common;
-using IXVEVO.ImageAssistant.ImagePal.Common.HpUI;
 using IXVEVO.ImageAssistant.ImagePal.Resources;
 
 namespace IXVEVO.ImageAssistant.ImagePal.ViewModels

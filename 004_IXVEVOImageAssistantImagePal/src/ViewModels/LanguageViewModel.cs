@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using IXVEVO.ImageAssistant.ImagePal.Common;
-using IXVEVO.ImageAssistant.ImagePal.Helpers;
 using IXVEVO.ImageAssistant.ImagePal.Resources;
 
 namespace IXVEVO.ImageAssistant.ImagePal.ViewModels

@@ -5,7 +5,7 @@ using IXVEVO.ImageAssistant.ImagePal.Interfaces;
 using IXVEVO.ImageAssistant.ImagePal.Models;
 using IXVEVO.ImageAssistant.ImagePal.Resources;
 using IXVEVO.ImageAssistant.ImagePal.Services;
-using IXVEVO.ImageAssistant.ImagePal.Solutions;
+using static IXVEVO.ImageAssistant.ImagePal.ViewModels.Solutions;
 using IXVEVO.ImageAssistant.ImagePal.Views;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
@@ -938,6 +938,8 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 
         public void OnLoaded(EventArgs e) { /* Do nothing */}
 
+        public void OnClosed(EventArgs e) => ViewModelLocator.Cleanup();
+
         #endregion
 
         #region Local methods
@@ -1036,7 +1038,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                     analyzeVM.HandleSilentOperations(sender);
 
                     /// if this is configured as an automated reporting tool, then don't save the report to a file
-                    if (AppParam.Action != JobOperation.List ||
+                    if (AppParam.Action != JobOperation.None ||
                         Properties.Settings.Default.Action != AppParam.STR_ACTION_AUTOREPORT)
                     {
                         /// save the report as HTML and XML files
@@ -1120,7 +1122,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                         ViewModelLocator.Locator.WfDownloadSoftpaqsViewModel.CheckUwp((bool)AppParam.Uwp) ;
                     
                     
-                    if (AppParam.Action == JobOperation.List)
+                    if (AppParam.Action == JobOperation.None)
                     {
                         SaveRecommendationsHtml(reportFolder, CurrentWorkFlow.DefaultReportName());
                     }
@@ -1187,7 +1189,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
             {
                 try
                 {
-                    using (HPKBDownloadJob job = new HPKBDownloadJob())
+                    using (HPKBDownloadJob job = new HPKBDownloadJob(null, null))
                     {
                         job.SetConnectionInfo(Properties.Settings.Default);
                         job.Start(null, true);
@@ -1345,7 +1347,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
         {
             try
             {
-                using (GetSupportedPlatformsJob job = new GetSupportedPlatformsJob())
+                using (GetSupportedPlatformsJob job = new GetSupportedPlatformsJob(null))
                 {
                     job.SetConnectionInfo(Properties.Settings.Default);
                     job.Start();

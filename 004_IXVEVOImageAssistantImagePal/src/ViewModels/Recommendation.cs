@@ -8,7 +8,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
     using System.Windows;
     using GalaSoft.MvvmLight;
     using IXVEVO.ImageAssistant.ImagePal.Common;
-    using IXVEVO.ImageAssistant.ImagePal.Common.KnowledgeBase;
+    using static IXVEVO.ImageAssistant.ImagePal.Common.KnowledgeBase;
     using IXVEVO.ImageAssistant.ImagePal.Common.TR;
     using IXVEVO.ImageAssistant.ImagePal.Models;
     using IXVEVO.ImageAssistant.ImagePal.Resources;
@@ -288,7 +288,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 
                 this.SolutionVisibility = Visibility.Visible;
                 this.SolutionText = sol.Info.Id.Trim();
-                if (sol.Type == Solution.SolutionType.HP || sol.Type == Solution.SolutionType.MSKB)
+                if (sol.Type == Solution.SolutionType.Softpaq || sol.Type == Solution.SolutionType.MSKB)
                 {
                     this.SolutionText = this.SolutionText.ToLower();
                 }

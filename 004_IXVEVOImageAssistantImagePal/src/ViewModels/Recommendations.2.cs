@@ -1,5 +1,5 @@
 using IXVEVO.ImageAssistant.ImagePal.Common;
-using IXVEVO.ImageAssistant.ImagePal.Common.KnowledgeBase;
+using static IXVEVO.ImageAssistant.ImagePal.Common.KnowledgeBase;
 using IXVEVO.ImageAssistant.ImagePal.Common.TR;
 using IXVEVO.ImageAssistant.ImagePal.Models;
 using IXVEVO.ImageAssistant.ImagePal.Resources;

@@ -4,7 +4,7 @@ using IXVEVO.ImageAssistant.ImagePal.Common.TR;
 using IXVEVO.ImageAssistant.ImagePal.Controls;
 using IXVEVO.ImageAssistant.ImagePal.Interfaces;
 using IXVEVO.ImageAssistant.ImagePal.Models;
-using IXVEVO.ImageAssistant.ImagePal.Models.Softpaq;
+using static IXVEVO.ImageAssistant.ImagePal.Models.Softpaq;
 using IXVEVO.ImageAssistant.ImagePal.Properties;
 using IXVEVO.ImageAssistant.ImagePal.Reports;
 using IXVEVO.ImageAssistant.ImagePal.Resources;
@@ -257,7 +257,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 
         internal override bool HandleSilentOperations(object sender)
         {
-            if (AppParam.Action == Solutions.JobOperation.Report &&
+            if (AppParam.Action == Solutions.JobOperation.None &&
                 Settings.Default.Action == AppParam.STR_ACTION_AUTOREPORT)
             {
                 HandleAutoReport();
@@ -291,7 +291,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                         Recommendations.CheckUwp(AppParam.Uwp.Value);
                     }
                 }
-                if (AppParam.Action != Solutions.JobOperation.Report)
+                if (AppParam.Action != Solutions.JobOperation.None)
                 {
                     OnGetSolutions();
                 }

@@ -19,8 +19,8 @@ using IXVEVO.ImageAssistant.ImagePal.Models;
 using IXVEVO.ImageAssistant.ImagePal.Reports;
 using IXVEVO.ImageAssistant.ImagePal.Resources;
 using IXVEVO.ImageAssistant.ImagePal.Views;
-using static IXVEVO.ImageAssistant.ImagePal.Common.TR;
-using static IXVEVO.ImageAssistant.ImagePal.RecommendationsAnalysis;
+using IXVEVO.ImageAssistant.ImagePal.Common.TR;
+using static IXVEVO.ImageAssistant.ImagePal.ViewModels.RecommendationsAnalysis;
 
 namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 {
@@ -186,7 +186,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                 return (SolutionsHTMLReport)System.Activator.CreateInstance(SolutionHtmlReportType, fs);
             }
 
-            return new SolutionsHTMLReport(fs);
+            return new SolutionsHTMLReport(fs, null);
         }
 
         public override void OnExportToCsv()

@@ -10,8 +10,6 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
     using System.Windows.Controls;
     using System.IO;
     using IXVEVO.ImageAssistant.ImagePal.Common;
-    using IXVEVO.ImageAssistant.ImagePal.Common.AWS;
-    using IXVEVO.ImageAssistant.ImagePal.Common.Rest;
     using IXVEVO.ImageAssistant.ImagePal.Common.TR;
     using IXVEVO.ImageAssistant.ImagePal.Controls;
     using IXVEVO.ImageAssistant.ImagePal.Interfaces;
@@ -69,7 +67,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                 var vmSoftpaqDownload = sLocator.WfDownloadSoftpaqsViewModel;
                 var defaultReportFileName = $"Readme ({DateTime.Now:yyyyMMdd HHmmss}).html";
 
-                if(!CfgSettings.Default.GetReportFolder(out string reportFolder, includeQuotes: false))
+                if(!CfgSettings.Default.GetReportFolder(out string reportFolder, useEffectiveDownloadFolder: false))
                 {
                     reportFolder = downloadFolder;
                 }
@@ -291,7 +289,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 
         public void DownloadSPList(string sDownloadFolder, string sUnpackFolder)
         {
-            var httpJob = new GetHttpFilesJob();
+            var httpJob = new GetHttpFilesJob(null, null);
             httpJob.SetConnectionInfo(Settings.Default);
 
             using (var spListFile = new FileStream(AppParam.SPListFile, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -308,7 +306,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                         spFileName = Softpaq.Filenames(line, out cvaFileName, out htmlFileName);
 
                         string spUrl, cvaUrl, htmlUrl;
-                        spUrl = Softpaq.Uri(line, out cvaUrl, out htmlUrl, http: !Settings.Default.UseFTP);
+                        spUrl = Softpaq.Uri(line, out cvaUrl, out htmlUrl, useHttp: !Settings.Default.UseFTP);
                         var spDownloadPath = Path.Combine(sDownloadFolder, spFileName);
                         var cvaDownloadPath = Path.ChangeExtension(spDownloadPath, ".cva");
                         var htmlDownloadPath = Path.ChangeExtension(spDownloadPath, ".html");

@@ -38,11 +38,11 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                 {
                    new Item() { Text = Strings.SELECT_COMPONENTS_ALL, IsExclusive = true },  // exclusive element (deselect others when selected)
                    new Item() { Text = Strings.SELECT_COMPONENTS_NONE, IsExclusive = true }, // exclusive element (deselect others when selected)
-                   Separator,                                                                     // separator in the combo box
+                   ComboBoxMultiSelectControl.Separator,                                          // separator in the combo box
                    new Item() { Text = Strings.CRITICAL },                                        // the actual selection options
                    new Item() { Text = Strings.RECOMMENDED },
                    new Item() { Text = Strings.RELEASE_TYPE_ROUTINE },
-                   Separator,
+                   ComboBoxMultiSelectControl.Separator,
                    new Item() { Text = Strings.LIST_HDR_DPB_COMPLIANT },
                    new Item() { Text = Strings.SELECT_COMPONENTS_UNATTENDED }
                 };

@@ -182,7 +182,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 
                             bool bRvalue;
                             TRService.Default.XmlGeneralInfo(true, TRConfiguration.Source.Browse,
-                                XmlReference, out sourceType, out bRvalue, initKeysIfFound: false);
+                                XmlReference, out sourceType, out bRvalue, isTargetSameAsReference: false);
                             doc = XmlHelper.ToXmlDoc(XmlReference);
                             return doc;
                         }

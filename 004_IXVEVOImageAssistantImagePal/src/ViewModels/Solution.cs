@@ -1,7 +1,7 @@
 using IXVEVO.ImageAssistant.ImagePal.Common;
 using IXVEVO.ImageAssistant.ImagePal.Reports;
 using IXVEVO.ImageAssistant.ImagePal.Resources;
-using IXVEVO.ImageAssistant.ImagePal.Common.KnowledgeBase;
+using static IXVEVO.ImageAssistant.ImagePal.Common.KnowledgeBase;
 using IXVEVO.ImageAssistant.ImagePal.Properties;
 using System;
 using System.Diagnostics;
@@ -13,7 +13,6 @@ using System.Xml.Serialization;
 using System.Windows;
 using System.Security;
 using IXVEVO.ImageAssistant.ImagePal.Models;
-using IXVEVO.ImageAssistant.ImagePal.Models.JSON;
 
 namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 {
@@ -331,7 +330,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
             return true;
         }
 
-        public virtual bool Install(string installCmd, string installCmdMD5, int waitInMinutes)
+        public virtual bool Install(string installCmd, string installCmdMD5, int waitInMinutes = 60)
         {
             var installed = false;
 
@@ -513,11 +512,11 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                     sol.BIOSAdminPassword.CopyTo(dir);
                 }
 
-                if (sol.BIOSAdminPassword.For == PasswordBIOSAdmin.Usage.Use)
+                if (sol.BIOSAdminPassword.For == PasswordBIOSAdmin.Usage.WithoutSPM)
                 {
                     filename = sol.BIOSAdminPassword.CurrentPwdFileName;
                 }
-                else if (sol.BIOSAdminPassword.For == PasswordBIOSAdmin.Usage.Set || sol.BIOSAdminPassword.For == PasswordBIOSAdmin.Usage.Change)
+                else if (sol.BIOSAdminPassword.For == PasswordBIOSAdmin.Usage.Set)
                 {
                     filename = sol.BIOSAdminPassword.NewPwdFileName;
                 }

@@ -3,7 +3,7 @@ using IXVEVO.ImageAssistant.ImagePal.Reports;
 using IXVEVO.ImageAssistant.ImagePal.Resources;
 using System;
 using System.IO.Compression;
-using IXVEVO.ImageAssistant.ImagePal.Common.KnowledgeBase;
+using static IXVEVO.ImageAssistant.ImagePal.Common.KnowledgeBase;
 
 namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 {

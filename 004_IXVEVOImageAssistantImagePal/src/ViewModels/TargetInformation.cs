@@ -5,13 +5,9 @@ using System.Windows;
 
 using IXVEVO.ImageAssistant.ImagePal;
 using IXVEVO.ImageAssistant.ImagePal.ViewModels;
-using IXVEVO.ImageAssistant.ImagePal.Common.UI;
 using IXVEVO.ImageAssistant.ImagePal.Common;
 using IXVEVO.ImageAssistant.ImagePal.Common.TR;
 using IXVEVO.ImageAssistant.ImagePal.Resources;
-using IXVEVO.Manageability.DeviceCatalog;
-using IXVEVO.Manageability.DeviceCatalog.Helpers;
-using IXVEVO.Manageability.DeviceCatalog.Helpers.ExtensionMethods;
 
 namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 {

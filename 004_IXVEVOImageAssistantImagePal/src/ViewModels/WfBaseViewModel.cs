@@ -88,7 +88,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 
         protected WfBaseViewModel()
         {
-            AnalyzeCommand = new RelayCommand(OnAnalyze, CanAnalyze);
+            AnalyzeCommand = new RelayCommand(OnAnalyze, () => CanAnalyze);
 
             TargetConfigurationChangedCommand = new RelayCommand(OnTargetConfigurationChanged);
             TargetConfigurationLostFocusCommand = new RelayCommand(OnTargetConfigurationLostFocus);

@@ -17,6 +17,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Threading;
+using TR = IXVEVO.ImageAssistant.ImagePal.Common.TR;
 
 namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 {
@@ -168,8 +169,8 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
             {
                 updatesList = value;
                 RaisePropertyChanged(nameof(UpdatesList));
-                RaisePropertyChanged(nameof(LatestUpdatesList));
-                RaisePropertyChanged(nameof(DriverUpdatesList));
+                RaisePropertyChanged("LatestUpdatesList");
+                RaisePropertyChanged("DriverUpdatesList");
                 RaisePropertyChanged(nameof(UpdatesListCollectionView));
                 RaisePropertyChanged(nameof(DownloadRequestList));
                 RaisePropertyChanged(nameof(DownloadButtonLabel));
@@ -657,7 +658,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                                         SelectedOS.ReleaseID);
                 referenceFileRequests.Add(request);
             }
-            RaisePropertyChanged(nameof(ReferenceFilesList));
+            RaisePropertyChanged("ReferenceFilesList");
         }
 
         /// <summary>
@@ -1366,7 +1367,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                             if (rec.Supersedes != null)
                             {
                                 List<Recommendation> updatedList = (info.SupersedesRecommendationList == null) ? new List<Recommendation>() : info.SupersedesRecommendationList.ToList();
-                                RecommendationComparer comparer = new RecommendationComparer(false);
+                                RecommendationComparer comparer = new RecommendationComparer(false, false);
                                 foreach (Recommendation supersedesRec in rec.Supersedes)
                                 {
                                     if (!supersedesRec.IsIgnoreFromKB)

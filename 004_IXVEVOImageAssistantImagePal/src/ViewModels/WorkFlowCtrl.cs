@@ -210,7 +210,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels {
           try {
             using (var wnd = new ImageCaptureProgressWnd(title, langId, Settings.Default.SkipBIOSSettings)) {
               wnd.Owner = MainWnd;
-              _ = wnd.ShowDialog();
+              wnd.ShowDialog();
               if (!wnd.Cancelled) {
                 xmlOut = wnd.XMLOut;
               } else {
@@ -295,7 +295,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels {
           }
           using (var wnd = new HPRefDownloadProgressWnd(title, imageRefKey, RequestParam)) {
             wnd.Owner = MainWnd;
-            _ = wnd.ShowDialog();
+            wnd.ShowDialog();
             if (!wnd.Cancelled) {
               xmlOut = wnd.XMLOut;
               xmlOutCDS = wnd.XMLOutCDS;
@@ -334,7 +334,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels {
           try {
             using (var wnd = new HPKBDownloadProgressWnd(title, imageRefKey)) {
               wnd.Owner = MainWnd;
-              _ = wnd.ShowDialog();
+              wnd.ShowDialog();
               if (!wnd.Cancelled) {
                 kbOut = wnd.CommonKB;
                 kbDataSpecific = wnd.PlatformSpecificKB;

@@ -1,9 +1,8 @@
 using GalaSoft.MvvmLight.Messaging;
 using IXVEVO.ImageAssistant.ImagePal.Common;
-using IXVEVO.ImageAssistant.ImagePal.Common.BackgroundJob;
+using static IXVEVO.ImageAssistant.ImagePal.Common.BackgroundJob;
 using IXVEVO.ImageAssistant.ImagePal.Common.TR;
 using IXVEVO.ImageAssistant.ImagePal.Controls;
-using IXVEVO.ImageAssistant.ImagePal.Helpers;
 using IXVEVO.ImageAssistant.ImagePal.Models;
 using IXVEVO.ImageAssistant.ImagePal.Properties;
 using IXVEVO.ImageAssistant.ImagePal.Resources;

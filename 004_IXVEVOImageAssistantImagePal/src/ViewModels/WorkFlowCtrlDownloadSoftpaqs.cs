@@ -1,16 +1,13 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
-using IXVEVO.ImageAssistant.ImagePal.Business.Models;
 using IXVEVO.ImageAssistant.ImagePal.Common;
-using IXVEVO.ImageAssistant.ImagePal.Common.BackgroundJob;
+using static IXVEVO.ImageAssistant.ImagePal.Common.BackgroundJob;
 using IXVEVO.ImageAssistant.ImagePal.Common.TR;
-using IXVEVO.ImageAssistant.ImagePal.Common.UI;
 using IXVEVO.ImageAssistant.ImagePal.Contracts;
 using IXVEVO.ImageAssistant.ImagePal.Resources;
 using IXVEVO.ImageAssistant.ImagePal.Views;
 using IXVEVO.Manageability.Core;
-using IXVEVO.Softpaq;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -18,6 +15,8 @@ using System.Data;
 using System.IO;
 using System.Windows;
 using System.Windows.Forms;
+using TR = IXVEVO.ImageAssistant.ImagePal.Common.TR;
+using IXVEVO.ImageAssistant.ImagePal.Models;
 
 namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 {

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using IXVEVO.ImageAssistant.ImagePal.Common;
 using IXVEVO.ImageAssistant.ImagePal.Properties;
 using IXVEVO.ImageAssistant.ImagePal.ViewModels;
-using IXVEVO.ImageAssistant.ImagePal.ViewModels.Solutions;
+using static IXVEVO.ImageAssistant.ImagePal.ViewModels.Solutions;
 
 namespace IXVEVO.ImageAssistant.ImagePal.Views
 {

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using IXVEVO.ImageAssistant.ImagePal.Common;
-using IXVEVO.ImageAssistant.ImagePal.Models.SupportedPlatforms;
+using static IXVEVO.ImageAssistant.ImagePal.Models.SupportedPlatforms;
 using IXVEVO.ImageAssistant.ImagePal.Properties;
 
 namespace IXVEVO.ImageAssistant.ImagePal.Views

@@ -107,7 +107,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Views
 
         private void Window_ContentRendered(object sender, EventArgs e)
         {
-            // do nothing
+            ((MainViewModel)Locator.MainViewModel).OnContentRendered(e);
         }
         #endregion
 

@@ -171,7 +171,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common.TR
 
             string tempProdName = target.ProductName;
 
-            NotifyGetDataView(callbacks);
+            NotifyGetDataView(callbacks, null, null);
 
             List<AdvisoryData> rowsToMerge = new List<AdvisoryData>();
 

@@ -174,7 +174,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common.TR
             {
                 if (xml != null)
                 {
-                    var ds = Common.TR.XmlHelper.LoadConfig(xml, "/ImagePal/SystemInfo/System");
+                    var ds = XmlHelper.LoadConfig(xml, "/ImagePal/SystemInfo/System");
                     if (ds != null && ds.Tables.Count > 0)
                     {
                         DataView dv = new DataView(ds.Tables[0], string.Empty, null, DataViewRowState.CurrentRows);

@@ -830,7 +830,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common.TR
                 var nRowIndex = drBase.Table.Rows.IndexOf(drBase);
                 if (nRowIndex >= 0)
                 {
-                    dr.SetSolutions(drBase.Table.DefaultView[nRowIndex], out isCritial);
+                    Solutions.SetSolutions(dr, drBase.Table.DefaultView[nRowIndex], out isCritial);
                 }
 
                 // If matching entry was not found in target then this is an OnlyInBase item
@@ -995,7 +995,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common.TR
                 var nRowIndex = drBase.Table.Rows.IndexOf(drBase);
                 if (nRowIndex >= 0)
                 {
-                    dr.SetSolutions(drBase.Table.DefaultView[nRowIndex], out isCritial);
+                    Solutions.SetSolutions(dr, drBase.Table.DefaultView[nRowIndex], out isCritial);
                 }
 
                 // If matching entry was not found in target then this is an OnlyInBase item

@@ -9,7 +9,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using Microsoft.Win32;
 using IXVEVO.ImageAssistant.ImagePal.Models;
-using DriverPackBuilderClass;
 using System.Windows.Media;
 using IXVEVO.ImageAssistant.ImagePal.ViewModels;
 using Z.ExtensionMethods;

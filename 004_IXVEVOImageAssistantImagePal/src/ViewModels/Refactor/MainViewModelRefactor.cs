@@ -9,7 +9,6 @@ using IXVEVO.ImageAssistant;
 using IXVEVO.ImageAssistant.ImagePal.Common;
 using IXVEVO.ImageAssistant.ImagePal.Common.TR;
 using IXVEVO.ImageAssistant.ImagePal.Contracts;
-using IXVEVO.ImageAssistant.ImagePal.Interface;
 using IXVEVO.ImageAssistant.ImagePal.Models;
 using IXVEVO.ImageAssistant.ImagePal.Properties;
 using IXVEVO.ImageAssistant.ImagePal.Resources;
@@ -111,7 +110,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels.Refactor
             {
                 try
                 {
-                    using (var kbJob = new HPKBDownloadJob(null, null, getBasePlatformList_allSettings: false))
+                    using (var kbJob = new HPKBDownloadJob(null, null, downloadPlatformSpecificKB: false))
                     {
                         kbJob.SetConnectionInfo(Settings.Default);
                         kbJob.Start(null, false);

@@ -1,0 +1,9 @@
+namespace IXVEVO.ImageAssistant.ImagePal.Common
+{
+    public enum LastOperationStatusType
+    {
+        Unknown,
+        Success,
+        Failure
+    }
+}
