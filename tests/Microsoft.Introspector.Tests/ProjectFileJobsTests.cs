@@ -105,6 +105,30 @@ namespace Microsoft.Introspector.Tests
         }
 
         [Fact]
+        public void ComInteropTypesAreLoadedWhenTheirNativeDllCantBeRegistered()
+        {
+            string folder = LoadedFixture.NewFolder();
+            string workingFolder = Environment.CurrentDirectory;
+            try
+            {
+                File.Copy(Path.Combine(LoadedFixture.BinDirectory, "Interop.MsDia.dll"), Path.Combine(folder, "Interop.MsDia.dll"));
+                File.WriteAllBytes(Path.Combine(folder, "MsDia.dll"), NativeDll("DllCanUnloadNow", "DllGetClassObject", "DllRegisterServer"));
+                // Mono finds the regsvr32.exe stand-in by its bare name in the working folder, as in the example's output folder.
+                Environment.CurrentDirectory = LoadedFixture.BinDirectory;
+                Project p = LoadedFixture.Load(folder, new List<string>());
+
+                Assert.Equal(new[] { "Fixture.Interop.DiaSource E6756135-1E65-4D17-8576-610761398C3C", "Fixture.Interop.DiaSourceClass E6756135-1E65-4D17-8576-610761398C3D" },
+                    p.ComObjs.Cast<ComObject>().Select(c => c.interopClass + " " + c.ClsId).OrderBy(n => n, StringComparer.Ordinal));
+                Assert.All(p.ComObjs.Cast<ComObject>(), c => Assert.Equal(Path.Combine(folder, "MsDia.dll"), c.FilePath));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingFolder;
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void AspxPagesAreParsedAndLinkedToTheirCodeBehindType()
         {
             AspxPage page = Assert.Single(fixture.Project.Pages.Cast<AspxPage>());
