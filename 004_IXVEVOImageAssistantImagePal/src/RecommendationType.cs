@@ -3,12 +3,13 @@ namespace IXVEVO.ImageAssistant.ImagePal
     /// <summary>
     /// Recommendation stored as int in the "Recommendation" column of the TR tables and read back by the Recommendations classes.
     /// The analysers write the older names (Add, Download, Critical...), the Recommendations classes read the Add/Update/Remove
-    /// names, so each older name has the value of the recommendation it stands for.
+    /// names, so each older name has the value of the recommendation it stands for. Unknown is the default value 0, which a
+    /// type left unset in Recommendations.json reads back as, and None, which ToRecommendationType gives an unmapped state.
     /// </summary>
     public enum RecommendationType
     {
         None = 0,
-        Unknown = 1,
+        Unknown = 0,
         Informational = 2,
         AddRecommended = 3,
         AddCritical = 4,

@@ -33,12 +33,12 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
 
 		public string Generate(object sender = null)
 		{
-			var inTargetText = "CompareResultType = " + (int) CompareResultType.OnlyInTarget;
-			var InBaseText = "CompareResultType = " + (int) CompareResultType.OnlyInBase;
-			var bothSameText = "CompareResultType = " + (int) CompareResultType.BothSame;
-			var bothDiffText = "CompareResultType = " + (int) CompareResultType.BothDiff;
-			var outOfDateText = "CompareResultType = " + (int) CompareResultType.OutOfDate;
-			var yellowBangText = "CompareResultType = " + (int) CompareResultType.YellowBang;
+			var inTargetText = "CompareResultType = " + (int) CompareResultType.InRefImageNotInTarget;
+			var InBaseText = "CompareResultType = " + (int) CompareResultType.InTargetNotInRefImage;
+			var bothSameText = "CompareResultType = " + (int) CompareResultType.InTargetSameInRefImage;
+			var bothDiffText = "CompareResultType = " + (int) CompareResultType.InTargetDiffInRefImage;
+			var outOfDateText = "CompareResultType = " + (int) CompareResultType.VersionLess;
+			var yellowBangText = "CompareResultType = " + (int) CompareResultType.ProblemDevice;
 			var anyme = "CompareResultType <> " + (int) CompareResultType.None;
 			var baseVersionLessText = "CompareResultType = " + (int) CompareResultType.BaseVersionLess;
 

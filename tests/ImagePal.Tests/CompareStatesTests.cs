@@ -1,0 +1,117 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Text;
+using IXVEVO.ImageAssistant.ImagePal;
+using IXVEVO.ImageAssistant.ImagePal.Common;
+using IXVEVO.ImageAssistant.ImagePal.Common.TR;
+using IXVEVO.ImageAssistant.ImagePal.Interfaces;
+using IXVEVO.ImageAssistant.ImagePal.Models;
+using IXVEVO.ImageAssistant.ImagePal.Services;
+using IXVEVO.ImageAssistant.ImagePal.ViewModels;
+using Xunit;
+
+namespace ImagePal.Tests
+{
+    /// <summary>The compare states the analysers write meet the statistics and the CompareFilter row filters that read them.</summary>
+    public class CompareStatesTests
+    {
+        static CompareStatesTests()
+        {
+            // Mono has no WPF: the analysers and view models only declare fields of these types (colours, visibilities,
+            // the main window), so empty types of those names let them load; nothing here draws.
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+            {
+                var name = e.Name.Split(',')[0];
+                if (name != "PresentationCore" && name != "PresentationFramework") return null;
+                var assembly = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName(name), AssemblyBuilderAccess.Run);
+                var module = assembly.DefineDynamicModule(name);
+                if (name == "PresentationFramework")
+                {
+                    module.DefineType("System.Windows.Window", TypeAttributes.Public).CreateType();
+                    return assembly;
+                }
+                module.DefineType("System.Windows.Media.Brush", TypeAttributes.Public | TypeAttributes.Abstract).CreateType();
+                var visibility = module.DefineEnum("System.Windows.Visibility", TypeAttributes.Public, typeof(int));
+                visibility.DefineLiteral("Visible", 0);
+                visibility.DefineLiteral("Hidden", 1);
+                visibility.DefineLiteral("Collapsed", 2);
+                visibility.CreateType();
+                return assembly;
+            };
+        }
+
+        private static string Device(string id, string name, string version, string date)
+        {
+            return "<Device><ClassGuid>{4d36e972-e325-11ce-bfc1-08002be10318}</ClassGuid><ClassName>Net</ClassName><ClassDesc>" + name +
+                   "</ClassDesc><FriendlyName>" + name + "</FriendlyName><DeviceId>" + id + "</DeviceId><HardwareId>" + id +
+                   "</HardwareId><Manufacturer>Intel</Manufacturer><DriverProvider>Intel</DriverProvider><DriverDate>" + date +
+                   "</DriverDate><DriverVersion>" + version + "</DriverVersion></Device>";
+        }
+
+        private static StreamReader Capture(params string[] devices)
+        {
+            return new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes("<ImagePal><Devices>" + string.Concat(devices) + "</Devices></ImagePal>")));
+        }
+
+        private static string Only(Action<CompareFilter> select)
+        {
+            var filter = new CompareFilter();
+            filter.UnselectAll();
+            select(filter);
+            return filter.Generate();
+        }
+
+        [Fact]
+        public void AnOlderDriverIsCountedAndFilteredAsOutOfDateAndAMissingOneByTheInTargetFilter()
+        {
+            KnowledgeBase.Init(true, null);
+            TRServiceEx.Init();
+            var devices = new TRDevices();
+            string error;
+            bool errorInTarget;
+            Assert.True(devices.Compare(
+                Capture(Device(@"PCI\VEN_8086&amp;DEV_15F3", "Ethernet", "1.0.0.0", "01/01/2020")),
+                Capture(Device(@"PCI\VEN_8086&amp;DEV_15F3", "Ethernet", "2.0.0.0", "01/01/2022"), Device(@"PCI\VEN_8086&amp;DEV_2723", "Wireless", "3.0.0.0", "01/01/2022")),
+                out error, out errorInTarget), error);
+            devices.GetRecommendations();
+
+            Assert.Equal(1, devices.GetStatistics(WorkFlowType.AnalyzeImage).OutOfDateRecommendation);
+            Assert.Equal(new[] { "Ethernet" }, devices.DT.Select(Only(f => f.OutOfDate = true)).Select(r => r["FriendlyName"]));
+            Assert.Contains("Ethernet", devices.DT.Select(new CompareFilter().Generate()).Select(r => r["FriendlyName"]));
+            Assert.Equal(new[] { "Wireless" }, devices.DT.Select(Only(f => f.InTarget = true)).Select(r => r["FriendlyName"]));
+        }
+
+        private class PlatformsService : ISupportedPlatformsService
+        {
+            public void Download(WebDownloadJob job)
+            {
+            }
+
+            public void Download(bool force = false)
+            {
+            }
+        }
+
+        [Fact]
+        public void TheSupportedPlatformsFilterKeepsEveryFamily()
+        {
+            var families = new[] { "103C_5330US", "103C_5336AN", "103C_53307F", "103C_53335X", "103C_5333BQ" };
+            SupportedPlatforms.Items = families.Select(f => new SupportedPlatforms.Platform
+            {
+                SystemID = f,
+                SystemFamily = f,
+                ProductNames = new[] { new SupportedPlatforms.ProductNameInfo { Name = "Product " + f } },
+                OSes = new[] { new SupportedPlatforms.OS { OSDescription = "Microsoft Windows 10", OSArchitecture = "64" } }
+            }).ToArray();
+
+            var viewModel = new SupportedPlatformsViewModel(new PlatformsService());
+            viewModel.FilterChangedCommand.Execute(null);
+
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, viewModel.DataView.Cast<DataRowView>().Select(r => (int)r[SupportedPlatforms.ColFamily]).OrderBy(f => f));
+        }
+    }
+}
