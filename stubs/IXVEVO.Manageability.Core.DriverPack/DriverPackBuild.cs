@@ -1,8 +1,11 @@
 // Stands in for IXVEVO.Manageability.Core.DriverPack.DriverPackBuild (HP driver-pack builder, not in this repo).
 // Build() packs the drivers found in the download folder (every file below it, except archives and CVA files)
 // into one archive, under "<archive base name>\<OS bitness>\". Zip is written with System.IO.Compression;
-// Cab and Wim need Windows tools (makecab, DISM) and fail with a clear message.
+// Cab and Wim are handed on to the tool the machine has: on Windows makecab (a directive file) and
+// DISM /Capture-Image, elsewhere gcab and wimcapture (Debian's gcab and wimtools). A failing tool run throws
+// with the tool's message.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -43,12 +46,6 @@ namespace IXVEVO.Manageability.Core.DriverPack
             {
                 throw new DirectoryNotFoundException("Driver pack source folder not found: " + _sourceFolder);
             }
-            if (_format != CompressionFormat.Zip)
-            {
-                throw new PlatformNotSupportedException(string.Format(
-                    "Building a {0} driver pack needs the Windows tools ({1}), which this build does not have; choose ZIP.",
-                    _format.ToString().ToUpperInvariant(), _format == CompressionFormat.Cab ? "makecab" : "DISM"));
-            }
             if (File.Exists(_destinationPath))
             {
                 if (!_overwrite)
@@ -70,12 +67,106 @@ namespace IXVEVO.Manageability.Core.DriverPack
             }
 
             string entryRoot = string.IsNullOrEmpty(_osBitness) ? _archiveBaseName : _archiveBaseName + "/" + _osBitness;
-            using (var archive = ZipFile.Open(destination, ZipArchiveMode.Create))
+            string[] entries = files.Select(f => entryRoot + "/" + f.Substring(sourceRoot.Length).Replace('\\', '/')).ToArray();
+            if (_format == CompressionFormat.Cab && IsWindows)
             {
-                foreach (string file in files)
+                BuildCabWithMakecab(files, entries, destination);
+            }
+            else if (_format != CompressionFormat.Zip)
+            {
+                // gcab names each file as given, DISM and wimcapture capture a folder: both read a copy laid out as in the pack
+                string staging = Path.Combine(Path.GetTempPath(), "DriverPack-" + Guid.NewGuid().ToString("N"));
+                try
                 {
-                    string relative = file.Substring(sourceRoot.Length).Replace('\\', '/');
-                    archive.CreateEntryFromFile(file, entryRoot + "/" + relative, CompressionLevel.Optimal);
+                    for (int i = 0; i < files.Length; i++)
+                    {
+                        string copy = Path.Combine(staging, entries[i].Replace('/', Path.DirectorySeparatorChar));
+                        Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                        File.Copy(files[i], copy);
+                    }
+                    if (_format == CompressionFormat.Cab)
+                        Run("gcab", "-c -z " + Quote(destination) + " " + string.Join(" ", entries.Select(Quote)), staging);
+                    else if (IsWindows)
+                        Run("DISM.exe", "/Capture-Image /ImageFile:" + Quote(destination) + " /CaptureDir:" + Quote(staging) + " /Name:" + Quote(_archiveBaseName), null);
+                    else
+                        Run("wimcapture", Quote(staging) + " " + Quote(destination) + " " + Quote(_archiveBaseName), null);
+                }
+                finally
+                {
+                    if (Directory.Exists(staging))
+                        Directory.Delete(staging, true);
+                }
+            }
+            else
+            {
+                using (var archive = ZipFile.Open(destination, ZipArchiveMode.Create))
+                {
+                    for (int i = 0; i < files.Length; i++)
+                    {
+                        archive.CreateEntryFromFile(files[i], entries[i], CompressionLevel.Optimal);
+                    }
+                }
+            }
+        }
+
+        private static bool IsWindows
+        {
+            get { return Path.DirectorySeparatorChar == '\\'; }
+        }
+
+        private static string Quote(string value)
+        {
+            return "\"" + value + "\"";
+        }
+
+        private static void BuildCabWithMakecab(string[] files, string[] entries, string destination)
+        {
+            string directive = Path.GetTempFileName();
+            try
+            {
+                var lines = new[]
+                {
+                    ".OPTION EXPLICIT",
+                    ".Set CabinetNameTemplate=" + Quote(Path.GetFileName(destination)),
+                    ".Set DiskDirectoryTemplate=" + Quote(Path.GetDirectoryName(destination)),
+                    ".Set MaxDiskSize=0",
+                    ".Set CompressionType=MSZIP",
+                    ".Set UniqueFiles=OFF",
+                    ".Set InfFileName=NUL",
+                    ".Set RptFileName=NUL",
+                }.ToList();
+                for (int i = 0; i < files.Length; i++)
+                {
+                    lines.Add(".Set DestinationDir=" + Quote(Path.GetDirectoryName(entries[i].Replace('/', '\\'))));
+                    lines.Add(Quote(files[i]));
+                }
+                File.WriteAllLines(directive, lines);
+                Run("makecab.exe", "/F " + Quote(directive), null);
+            }
+            finally
+            {
+                File.Delete(directive);
+            }
+        }
+
+        private static void Run(string tool, string arguments, string workingDirectory)
+        {
+            var startInfo = new ProcessStartInfo(tool, arguments)
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = workingDirectory ?? string.Empty,
+            };
+            using (var process = Process.Start(startInfo))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new IOException(string.Format("{0} failed (exit code {1}): {2}", tool, process.ExitCode, (error.Result + output).Trim()));
                 }
             }
         }
