@@ -71,22 +71,8 @@ namespace System.Compiler {
 
     // the operands an assignment target evaluates before the source; the target itself is written, not read
     private static void AddTargetOperands(List<Slot> slots, Expression target) {
-      if (target == null) return;
-      switch (target.NodeType) {
-        case NodeType.MemberBinding:
-          MemberBinding mb = (MemberBinding)target;
-          Add(slots, mb.TargetObject, delegate(Expression e) { mb.TargetObject = e; });
-          break;
-        case NodeType.Indexer:
-          Indexer ix = (Indexer)target;
-          Add(slots, ix.Object, delegate(Expression e) { ix.Object = e; });
-          AddList(slots, ix.Operands);
-          break;
-        case NodeType.AddressDereference:
-          AddressDereference ad = (AddressDereference)target;
-          Add(slots, ad.Address, delegate(Expression e) { ad.Address = e; });
-          break;
-      }
+      if (target != null && (target.NodeType == NodeType.MemberBinding || target.NodeType == NodeType.Indexer || target.NodeType == NodeType.AddressDereference))
+        AddOperands(slots, target);
     }
 
     private static void AddList(List<Slot> slots, ExpressionList list) {
@@ -99,6 +85,11 @@ namespace System.Compiler {
 
     private static void Add(List<Slot> slots, Expression expr, Action<Expression> set) {
       if (expr == null) return;
+      AddOperands(slots, expr);
+      slots.Add(new Slot { Expression = expr, Set = set });
+    }
+
+    private static void AddOperands(List<Slot> slots, Expression expr) {
       switch (expr.NodeType) {
         case NodeType.Call:
         case NodeType.Callvirt:
@@ -163,7 +154,6 @@ namespace System.Compiler {
             Add(slots, ue.Operand, delegate(Expression e) { ue.Operand = e; });
           break;
       }
-      slots.Add(new Slot { Expression = expr, Set = set });
     }
   }
 }
