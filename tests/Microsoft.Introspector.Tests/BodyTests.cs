@@ -164,6 +164,16 @@ namespace Microsoft.Introspector.Tests
         }
 
         [Fact]
+        public void SPDisposeCheckOnAFolderChecksOnlyItsSharePointCode()
+        {
+            string output;
+            Assert.Equal(0, RunSPDisposeCheck(out output, Path.GetDirectoryName(BodyFixture("Fixture.SPDisposeLeaks")), "-v1"));
+
+            Assert.Contains("Total Found: 6", output);
+            Assert.Contains("Modules Checked: 1", output);
+        }
+
+        [Fact]
         public void SPDisposeCheckReportsNothingForDisposedObjects()
         {
             string output;

@@ -136,7 +136,7 @@ namespace Disposition
                                                     if (((methodTrace.ObjectInstances[i].InitialAssignment.Source as MethodCall).Callee as MemberBinding).TargetObject as MethodCall != null) {
                                                         if (((((methodTrace.ObjectInstances[i].InitialAssignment.Source as MethodCall).Callee as MemberBinding).TargetObject as MethodCall).Callee as MemberBinding).BoundMember.FullName.ToString() == "Microsoft.SharePoint.SPWeb.get_Webs")
                                                             return SPDisposeCheckID.SPDisposeCheckID_180;
-                                                        else if (((((methodTrace.ObjectInstances[i].InitialAssignment.Source as MethodCall).Callee as MemberBinding).TargetObject as MethodCall).Callee as MemberBinding).BoundMember.FullName.ToString() == "Microsoft.SharePoint.Publishing.GetPublishingWebs")
+                                                        else if (((((methodTrace.ObjectInstances[i].InitialAssignment.Source as MethodCall).Callee as MemberBinding).TargetObject as MethodCall).Callee as MemberBinding).BoundMember.FullName.ToString() == "Microsoft.SharePoint.Publishing.PublishingWeb.GetPublishingWebs")
                                                             return SPDisposeCheckID.SPDisposeCheckID_300;
                                                         else if(((((methodTrace.ObjectInstances[i].InitialAssignment.Source as MethodCall).Callee as MemberBinding).TargetObject as MethodCall).Callee as MemberBinding).BoundMember.FullName.ToString() == "Microsoft.SharePoint.SPSite.get_AllWebs")
                                                             return SPDisposeCheckID.SPDisposeCheckID_130;
@@ -303,8 +303,7 @@ namespace Disposition
                 if (module != null) {
                     if(Debug)
                         Trace.WriteLine("Visiting module: " + Path.GetFileName(fileName).ToString());
-                    VisitModule(module);
-                    ModulesChecked.Add(module.Location);
+                    ProcessModule(module);
                     module.Dispose();
                 }
             }
