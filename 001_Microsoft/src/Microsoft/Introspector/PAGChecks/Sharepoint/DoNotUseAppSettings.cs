@@ -23,6 +23,8 @@ namespace Microsoft.Introspector.PAGChecks.Sharepoint
             foreach (Method method in p.Methods)
             {
 
+                if (method.Instructions == null)
+                    continue;
                 InstructionList.Enumerator instructionEnumerator = method.Instructions.GetEnumerator();
                 while (instructionEnumerator.MoveNext())
                 {
