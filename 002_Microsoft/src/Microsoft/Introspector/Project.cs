@@ -656,7 +656,7 @@ namespace Microsoft.Introspector
                     }
                     else if (Directory.Exists(targetDirectory))
                     {
-                        ProcessDirectory(targetDirectory, excludedAssemblies);
+                        ProcessDirectory(targetDirectory, Exclusions.ToArray());
 
                         // Check for cancellation
                         if(_projectStatus == ProjectStatus.LoadingCancelPending)
@@ -781,31 +781,31 @@ namespace Microsoft.Introspector
             AscxFiles.Clear();
             AscxFiles = null;
 
-            AssignmentStatements.Clear();
+            if (AssignmentStatements != null) AssignmentStatements.Clear();
             AssignmentStatements = null;
 
-            MethodCalls.Clear();
+            if (MethodCalls != null) MethodCalls.Clear();
             MethodCalls = null;
 
-            Parameters.Clear();
+            if (Parameters != null) Parameters.Clear();
             Parameters = null;
 
-            Returns.Clear();
+            if (Returns != null) Returns.Clear();
             Returns = null;
 
-            LoopStack.Clear();
+            if (LoopStack != null) LoopStack.Clear();
             LoopStack = null;
 
-            LoopTraces.Clear();
+            if (LoopTraces != null) LoopTraces.Clear();
             LoopTraces = null;
 
-            Methods.Clear();
+            if (Methods != null) Methods.Clear();
             Methods = null;
 
-            MethodTraces.Clear();
+            if (MethodTraces != null) MethodTraces.Clear();
             MethodTraces = null;
 
-            Types.Clear();
+            if (Types != null) Types.Clear();
             Types = null;
 
             projectFiles.Clear();
@@ -813,23 +813,25 @@ namespace Microsoft.Introspector
 
             currentMethodTrace = null;
 
-            DisposeCalls.Clear();
+            if (DisposeCalls != null) DisposeCalls.Clear();
             DisposeCalls = null;
 
+            if (this.Modules != null)
             foreach (Module module in this.Modules)
             {
                 module.Dispose();
             }
 
+            if (this.RawModules != null)
             foreach (Module module in this.RawModules)
             {
                 module.Dispose();
             }
 
-            Modules.Clear();
+            if (Modules != null) Modules.Clear();
             Modules = null;
 
-            RawModules.Clear();
+            if (RawModules != null) RawModules.Clear();
             RawModules = null;
 
             foreach (CheckList cl in CheckLists)
@@ -1026,7 +1028,7 @@ namespace Microsoft.Introspector
         {
             for (int i = 0; i < projectFiles.Count; i++)
             {
-                if (projectFiles[i].FilePath.EndsWith(System.IO.Path.GetFileName(projectFile.FilePath)))
+                if (string.Equals(System.IO.Path.GetFileName(projectFiles[i].FilePath), System.IO.Path.GetFileName(projectFile.FilePath), StringComparison.OrdinalIgnoreCase))
                     return true;
             }
 
@@ -2661,7 +2663,7 @@ namespace Microsoft.Introspector
             var checklistTempPath = System.IO.Path.Combine(tempPath, CHECKLIST_FOLDER);
             if (Directory.Exists(checklistTempPath))
             {                
-                Directory.Delete(checklistTempPath);
+                Directory.Delete(checklistTempPath, true);
             }
         }
         
@@ -3090,7 +3092,7 @@ namespace Microsoft.Introspector
         public bool DoesCodeUseStaticProperties()
         {
             if (this.StaticPropertyCount == -1)
-                this.StaticPropertyCount += this.GetStaticPropertyCount();
+                this.StaticPropertyCount = this.GetStaticPropertyCount();
             return this.StaticPropertyCount > 0;
         }
 
@@ -3196,7 +3198,7 @@ namespace Microsoft.Introspector
             foreach (MethodTrace mt in MethodTraces.Values)
             {
                 callsMethod = false;
-                if (mt.Method.DeclaringType.BaseType.FullName == "System.Web.UI.Page")
+                if (mt.Method.DeclaringType.BaseType != null && mt.Method.DeclaringType.BaseType.FullName == "System.Web.UI.Page")
                 {
                     foreach (MethodCall methodCall in mt.MethodCalls)
                     {
@@ -3270,7 +3272,7 @@ namespace Microsoft.Introspector
             List<string> strings = new List<string>();
             foreach (MethodTrace mt in MethodTraces.Values)
             {
-                if (mt.Method.DeclaringType.BaseType.FullName == "System.Web.UI.Page")
+                if (mt.Method.DeclaringType.BaseType != null && mt.Method.DeclaringType.BaseType.FullName == "System.Web.UI.Page")
                 {
                     foreach (MethodCall methodCall in mt.MethodCalls)
                     {
@@ -4044,6 +4046,7 @@ namespace Microsoft.Introspector
                 int i = 1;
                 foreach (XmlNode node in list)
                 {
+                    if (node.Attributes == null) continue;
                     XmlAttribute aVirtual = node.Attributes["VirtualPath"];
                     XmlAttribute aMode = node.Attributes["CompilationMode"];
                     XmlAttribute aServerScript = node.Attributes["AllowServerSideScript"];
@@ -4147,7 +4150,7 @@ namespace Microsoft.Introspector
             if (file != null)
             {
                 XmlElement node = GetElementFromConfigFile(file, element);
-                return node.Value.ToString();
+                return node == null ? "" : node.InnerText;
             }
 
             return "";
