@@ -62,6 +62,8 @@ namespace System.Compiler
                                 case NodeType.AddressOf:
                                     lhs = ((UnaryExpression)mb.TargetObject).Operand;
                                     break;
+                                default:
+                                    return statement;
                             }
 
 
