@@ -97,8 +97,15 @@ namespace AutoUpload
 
                             DebugLog.Write("Looping until \"{0}\" is found in link text.", Path.GetFileName(fileName));
 
+                            int waitCount = 0;
                             while (uploadedFileLink.Count == 0)
                             {
+                                if (++waitCount > MAX_ATTEMPTS)
+                                {
+                                    DebugLog.Write("Uploaded file link was not found.");
+                                    return false;
+                                }
+
                                 Thread.Sleep(250);
                                 uploadedFileLink = driver.FindElements(By.LinkText(Path.GetFileName(fileName)));
                                 DebugLog.Write("LinkText elements: " + uploadedFileLink.Count);
