@@ -90,6 +90,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
                         KnowledgeBase.DownloadPathURLMap.TryGetValue("LatestBCUSoftpaq", out sLatestBCUUrl);
                         if (!string.IsNullOrEmpty(sLatestBCUUrl)) {
                             LatestBCUSoftpaqUrl = sLatestBCUUrl;
+                            LastError = string.Empty;
                         }
                     }
                 }
