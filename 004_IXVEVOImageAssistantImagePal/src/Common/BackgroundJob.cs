@@ -76,7 +76,9 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common {
             if (runAsync) {
                 _BackgroundWorker.RunWorkerAsync();
             } else {
-                DoWork(this, null);
+                DoWorkEventArgs args = new DoWorkEventArgs(null);
+                DoWork(this, args);
+                RunWorkerCompleted(this, new RunWorkerCompletedEventArgs(args.Result, null, args.Cancel));
             }
         }
 
