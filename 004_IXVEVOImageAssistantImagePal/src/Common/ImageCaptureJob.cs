@@ -150,6 +150,15 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
 
             if (sr != null)
             {
+              if (!WorkEventArgs.Cancel)
+              {
+                while ((oneLine = sr.ReadLine()) != null)
+                {
+                  if (!string.IsNullOrEmpty(oneLine))
+                    _OutXML.AppendLine(oneLine);
+                }
+              }
+
               sr.Close();
               sr.Dispose();
               sr = null;
