@@ -31,6 +31,7 @@ namespace ImagePal.Tests
         {
             KnowledgeBase.Init(true, null);
             AssertSampleLoaded();
+            Assert.Equal("Intel Wireless", KnowledgeBase.Instance.AllKBs[0].KB.FindReplaceItems.FindReplace("Intel(r) Wireless"));
         }
 
         [Fact]

@@ -22,7 +22,11 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
 				switch (fi.FindReplaceType)
 				{
 					case KnowledgeBase.FindReplaceType.RegexMatch:
-						return Regex.Replace(find, fi.Find, fi.Replace);
+						if (Regex.IsMatch(find, fi.Find))
+						{
+							return Regex.Replace(find, fi.Find, fi.Replace);
+						}
+						break;
 
 					case KnowledgeBase.FindReplaceType.PartialMatch:
 					case KnowledgeBase.FindReplaceType.PartialMatchIgnoreCase:
@@ -31,7 +35,10 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
 							: StringComparison.InvariantCultureIgnoreCase;
 						if (find.IndexOf(fi.Find, findType) >= 0)
 						{
-							return find.Replace(fi.Find, fi.Replace);
+							return fi.FindReplaceType == KnowledgeBase.FindReplaceType.PartialMatch
+								? find.Replace(fi.Find, fi.Replace)
+								: Regex.Replace(find, Regex.Escape(fi.Find), (fi.Replace ?? string.Empty).Replace("$", "$$"),
+									RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 						}
 						break;
 
@@ -42,7 +49,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
 							: StringComparison.InvariantCultureIgnoreCase;
 						if (find.Equals(fi.Find, fullType))
 						{
-							return find.Replace(fi.Find, fi.Replace);
+							return fi.Replace ?? string.Empty;
 						}
 						break;
 
