@@ -61,15 +61,19 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
             }
 
             Window owner = _owner;
-            if (owner == null || !owner.IsLoaded)
+            if (owner == null)
             {
                 return MessageBox.Show(text, caption, button, icon);
             }
             if (owner.Dispatcher.CheckAccess())
             {
-                return MessageBox.Show(owner, text, caption, button, icon);
+                return owner.IsLoaded
+                    ? MessageBox.Show(owner, text, caption, button, icon)
+                    : MessageBox.Show(text, caption, button, icon);
             }
-            return owner.Dispatcher.Invoke(() => MessageBox.Show(owner, text, caption, button, icon));
+            return owner.Dispatcher.Invoke(() => owner.IsLoaded
+                ? MessageBox.Show(owner, text, caption, button, icon)
+                : MessageBox.Show(text, caption, button, icon));
         }
 
         /// <summary>
