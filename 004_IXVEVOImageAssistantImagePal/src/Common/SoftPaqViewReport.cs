@@ -215,7 +215,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
                 _xml.AddNode(_xml.RootNode, "LastOperationStatusDesc", _data.HPIA.LastOperationStatusDesc);
 
                 XmlNode recomms = _xml.AddNode(_xml.RootNode, "Recommendations");
-                foreach (RecommendedSoftPaqData newRecommendedSoftPaq in _data.HPIA.Recommendations)
+                foreach (RecommendedSoftPaqData newRecommendedSoftPaq in _data.HPIA.Recommendations ?? Enumerable.Empty<RecommendedSoftPaqData>())
                 {
                     XmlNode recom = _xml.AddNode(recomms, "Recommendation");
                     _xml.AddNode(recom, "RecommendationId", newRecommendedSoftPaq.RecommendationId);
