@@ -179,6 +179,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common.TR
                 GetDataFromCurrentDT(rowsToMerge);
 
             DT = CreateResultsTable();
+            AddAnyRowsFromMergedDT(rowsToMerge);
 
 			if (xmlReferenceCDS != null)
 			{
@@ -190,7 +191,6 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common.TR
 				}
 				catch (System.Exception ex)
 				{
-          AddAnyRowsFromMergedDT(rowsToMerge);
 					Logger.Default.WriteLine("Exception deserializing advisories for: " + tempProdName);
 					Logger.Default.WriteLine("Exception " + ex.Message);
 				}
@@ -209,8 +209,6 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common.TR
             }
 
             List<CDSPlusDoc> documents = new List<CDSPlusDoc>();
-
-            AddAnyRowsFromMergedDT(rowsToMerge);
 
 						foreach (CDSPlusDoc d in Docs)
 						{
