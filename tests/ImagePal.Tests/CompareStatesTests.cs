@@ -85,6 +85,23 @@ namespace ImagePal.Tests
             Assert.Equal(new[] { "Wireless" }, devices.DT.Select(Only(f => f.InTarget = true)).Select(r => r["FriendlyName"]));
         }
 
+        [Fact]
+        public void ABiosSettingWithoutAValueIsComparedAsEmpty()
+        {
+            TRServiceEx.Init();
+            string settings = "<ImagePal><BIOSSettings>" +
+                "<BIOSSetting><Name>Boot Order</Name><Path>Boot</Path><Value>1</Value><DisplayInUI>1</DisplayInUI><IsReadOnly>0</IsReadOnly></BIOSSetting>" +
+                "<BIOSSetting><Name>Asset Tag</Name><Path>Main</Path><DisplayInUI>1</DisplayInUI><IsReadOnly>0</IsReadOnly></BIOSSetting>" +
+                "</BIOSSettings></ImagePal>";
+            var bios = new TRBIOSSettings();
+            string error;
+            bool errorInTarget;
+
+            Assert.True(bios.Compare(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(settings))), new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(settings))),
+                out error, out errorInTarget), error);
+            Assert.Equal(2, bios.DT.Rows.Count);
+        }
+
         private class PlatformsService : ISupportedPlatformsService
         {
             public void Download(WebDownloadJob job)

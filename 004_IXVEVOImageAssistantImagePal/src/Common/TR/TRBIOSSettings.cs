@@ -257,7 +257,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common.TR
       }
       if ((CompareResultType)dr[@"CompareResultType"] == CompareResultType.BothSame)
       {
-        if ((string)drBase[COL_VALUE] != (string)drTarget[COL_VALUE])
+        if (drBase[COL_VALUE].ToString() != drTarget[COL_VALUE].ToString())
         {
           dr[COL_VALUE] = CompareResult.JoinTargetAndReference(drTarget[COL_VALUE].ToString(), drBase[COL_VALUE].ToString());
           dr[@"CompareResultType"] = CompareResultType.BothDiff;
