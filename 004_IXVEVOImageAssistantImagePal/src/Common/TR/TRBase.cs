@@ -347,7 +347,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common.TR
                         case Parameter.CriticalMissingFirmware:
                             return filterList.Count(r =>
                                 (r.ImageId == CompareResultType.YellowBang ||
-                                 r.ImageId == CompareResultType.YellowBang) &&
+                                 r.ImageId == CompareResultType.OnlyInBase) &&
                                 r.RecommendationType == RecommendationType.AddCritical);
                         case Parameter.OutOfDateDrivers:
                         case Parameter.OutOfDateSoftware:
