@@ -94,7 +94,9 @@ namespace ImagePal.Tests
         [Theory]
         [InlineData("12/31/2020", "01/01/2021", -1)]  // year first
         [InlineData("02/01/2021", "01/31/2021", 1)]
+        [InlineData("9/30/2021", "10/01/2021", -1)]   // month and day by value, not by text
         [InlineData("03/2021", "04/2020", 1)]         // fewer parts: from the last part on
+        [InlineData("9/2021", "10/2021", -1)]
         [InlineData("01/01/2021", "2021", 1)]         // more parts wins
         public void CompareDate(string d1, string d2, int expected)
         {

@@ -221,11 +221,11 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common.TR
                 if (result != 0)
                     return result;
 
-                result = string.CompareOrdinal(items1[0], items2[0]);
+                result = CompareVersion(items1[0], items2[0]);
                 if (result != 0)
                     return result;
 
-                result = string.CompareOrdinal(items1[1], items2[1]);
+                result = CompareVersion(items1[1], items2[1]);
                 if (result != 0)
                     return result;
 
@@ -234,7 +234,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common.TR
 
             for (var i = items1.Length - 1; i >= 0; i--)
             {
-                var result = string.CompareOrdinal(items1[i], items2[i]);
+                var result = CompareVersion(items1[i], items2[i]);
                 if (result != 0)
                     return result;
             }
