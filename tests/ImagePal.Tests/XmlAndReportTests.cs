@@ -42,6 +42,7 @@ namespace ImagePal.Tests
         {
             Assert.Equal("a\tb\r\nc\u00e9", XmlHelper.RemoveInvalidChars("a\u0001\tb\r\n\u0008c\u00e9\uFFFF"));
             Assert.Equal("xy", XmlHelper.RemoveInvalidChars(new StringBuilder("x\u000By")).ToString());
+            Assert.Equal("Camera \U0001F4F7", XmlHelper.RemoveInvalidChars("Camera \U0001F4F7"));
         }
 
         [Fact]

@@ -211,7 +211,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
             // in https://schemastore.azurewebsites.net/schemas/xml/web.release.transform.xsd
             // <pattern value="[#x9#xA#xD#x20-#xD7FF#xE000-#xFFFD#x10000-#x10FFFF]*" />
 
-            Regex r = new Regex("[^\\x09\\x0A\\x0D\\x20-\\uD7FF\\uE000-\\uFFFD\\u10000-\\u10FFFF]");
+            Regex r = new Regex("[^\\x09\\x0A\\x0D\\x20-\\uD7FF\\uE000-\\uFFFD\\uD800-\\uDFFF]|[\\uD800-\\uDBFF](?![\\uDC00-\\uDFFF])|(?<![\\uD800-\\uDBFF])[\\uDC00-\\uDFFF]");
             return r.Replace(xmlString, "");
         }
 
@@ -257,7 +257,12 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
 
     public static XmlDocument ToXmlDoc(System.IO.StreamReader sr)
     {
+      sr.DiscardBufferedData();
       sr.BaseStream.Position = 0;
+
+      // read past the byte order mark if one is present
+      if (sr.Peek() == 0xfeff)
+        sr.Read();
 
       using (XmlReader reader = XmlReader.Create(sr))
       {
