@@ -102,7 +102,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Controls
 
             if (index < CB.Items.Count)
             {
-                ((Item)CB.Items[index]).IsSelected = true;
+                ((Item)CB.Items[index]).IsSelected = check;
                 
                 OnCheckBoxChecked(null, null); // force UI update
             }
