@@ -524,7 +524,8 @@ namespace IXVEVO.ImageAssistant.ImagePal.Controls
             catch
             {
                 Logger.Default.WriteLine("Exception in SelectRecommendation");
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
             }
         }
 
