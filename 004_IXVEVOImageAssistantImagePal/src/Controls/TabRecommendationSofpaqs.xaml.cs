@@ -160,27 +160,27 @@ namespace IXVEVO.ImageAssistant.ImagePal.Controls
                 }
                 else if (item.Text == criteriaCritical)
                 {
-                    if (AppParam.Selections.Contains(RecommendationsAnalysis.SelectComponentsOption.Critical))
+                    if (AppParam.Selections != null && AppParam.Selections.Contains(RecommendationsAnalysis.SelectComponentsOption.Critical))
                         item.IsSelected = true;
                 }
                 else if (item.Text == criteriaRecommended)
                 {
-                    if (AppParam.Selections.Contains(RecommendationsAnalysis.SelectComponentsOption.Recommended))
+                    if (AppParam.Selections != null && AppParam.Selections.Contains(RecommendationsAnalysis.SelectComponentsOption.Recommended))
                         item.IsSelected = true;
                 }
                 else if (item.Text == criteriaAvailable)
                 {
-                    if (AppParam.Selections.Contains(RecommendationsAnalysis.SelectComponentsOption.Routine))
+                    if (AppParam.Selections != null && AppParam.Selections.Contains(RecommendationsAnalysis.SelectComponentsOption.Routine))
                         item.IsSelected = true;
                 }
                 else if (item.Text == criteriaUnattended)
                 {
-                    if (AppParam.InstallTypes.Contains(AppParam.InstallType.AutoInstallable))
+                    if (AppParam.InstallTypes != null && AppParam.InstallTypes.Contains(AppParam.InstallType.AutoInstallable))
                         item.IsSelected = true;
                 }
                 else if (item.Text == criteriaHDR_DPB_Compliant)
                 {
-                    if (AppParam.InstallTypes.Contains(AppParam.InstallType.InfInstallable))
+                    if (AppParam.InstallTypes != null && AppParam.InstallTypes.Contains(AppParam.InstallType.InfInstallable))
                         item.IsSelected = true;
                 }
             }
