@@ -24,7 +24,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Models
 
         public int GetHashCode(CDSPlusDoc doc)
         {
-            return $"{doc.FullTitle}{doc.OriginalDocId}".GetHashCode();
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode($"{doc.OriginalDocId}{doc.FullTitle}");
         }
     }
 
