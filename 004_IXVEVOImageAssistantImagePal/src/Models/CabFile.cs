@@ -407,6 +407,11 @@ namespace IXVEVO.ImageAssistant.ImagePal.Models
                             _ExtractedFileDelegate(entry);
                         }
 
+                        if (!string.IsNullOrEmpty(_DestFolder))
+                        {
+                            entry.Write(_DestFolder, new byte[0], 0);
+                        }
+
                         entry.Dispose();
                         FnClose(fdin.hf);
                         return new IntPtr(1);
@@ -451,8 +456,15 @@ namespace IXVEVO.ImageAssistant.ImagePal.Models
                 _Handle = GCHandle.Alloc(this);
                 Name = fdin.psz1;
                 Size = fdin.cb;
-                LastWriteTime = new DateTime(1980 + GetMask(fdin.date, 9, 15), GetMask(fdin.date, 5, 8), GetMask(fdin.date, 0, 4),
-                    GetMask(fdin.time, 11, 15), GetMask(fdin.time, 5, 10), 2 * GetMask(fdin.time, 0, 4));
+                try
+                {
+                    LastWriteTime = new DateTime(1980 + GetMask(fdin.date, 9, 15), GetMask(fdin.date, 5, 8), GetMask(fdin.date, 0, 4),
+                        GetMask(fdin.time, 11, 15), GetMask(fdin.time, 5, 10), 2 * GetMask(fdin.time, 0, 4));
+                }
+                catch (ArgumentOutOfRangeException)
+                {
+                    LastWriteTime = DateTime.MinValue;
+                }
                 if (memoryStream)
                 {
                     Data = new MemoryStream();
