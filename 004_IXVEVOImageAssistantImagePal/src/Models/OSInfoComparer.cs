@@ -32,9 +32,8 @@ namespace IXVEVO.ImageAssistant.ImagePal.Models
             {
                 return 0;
             }
-            // the same OS has the same version, architecture and release whichever identity is compared
-            string key = string.Format("{0}|{1}|{2}", obj.OSVersion, obj.OSArchitecture, obj.ReleaseID);
-            return StringComparer.OrdinalIgnoreCase.GetHashCode(key);
+            // entries may match by id or by name, so no field is shared by every equal pair
+            return 1;
         }
 
         public int Compare(OSInfo x, OSInfo y)
