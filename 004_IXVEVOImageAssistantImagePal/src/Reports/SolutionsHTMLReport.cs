@@ -227,7 +227,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Reports
             var solutionIDs = new List<string>();
             var successfullyDownloaded = new List<ViewModels.SolutionSoftpaq>();
             int row = 0;
-            foreach (var sol in solutions.OrderByDescending(i => i.TheRecommendation.InstallSequence))
+            foreach (var sol in solutions.OrderByDescending(i => i.TheRecommendation?.InstallSequence))
             {
                 if (!string.IsNullOrEmpty(sol.Info.Id) && sol.InstallationStatus != ViewModels.Solution.InstallStatus.INSTALL_UNKNOWN && !solutionIDs.Contains(sol.Info.Id.ToUpper()))
                 {
@@ -330,7 +330,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Reports
             var solutionIDs = new List<string>();
             var successfullyDownloaded = new List<ViewModels.SolutionSoftpaq>();
             int row = 0;
-            foreach (var sol in solutions.OrderByDescending(i => i.TheRecommendation.InstallSequence))
+            foreach (var sol in solutions.OrderByDescending(i => i.TheRecommendation?.InstallSequence))
             {
                 if (!string.IsNullOrEmpty(sol.Info.Id) && !solutionIDs.Contains(sol.Info.Id.ToUpper()))
                 {
