@@ -80,7 +80,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Reports
 
             int nRow = 0;
             // Rows are written in descending install sequence
-            foreach (SolutionSoftpaq sol in solutions.OrderByDescending(i => i.TheRecommendation.InstallSequence))
+            foreach (SolutionSoftpaq sol in solutions.OrderByDescending(i => i.TheRecommendation?.InstallSequence))
             {
                 if (!String.IsNullOrEmpty(sol.Info.Id))
                 {
