@@ -69,9 +69,11 @@ namespace ImagePal.Tests
         [Theory]
         [InlineData("/HTTPURL:downloads.example/ia", "HTTPURL2", "https://downloads.example/ia/")]
         [InlineData("/HTTPURL:http://127.0.0.1:8080/ia", "HTTPURL2", "https://127.0.0.1:8080/ia/")]   // the port's colon stays
+        [InlineData("/HTTPURL:127.0.0.1:8080/ia", "HTTPURL2", "https://127.0.0.1:8080/ia/")]
         [InlineData("/FTPURL:ftp.example/pub", "FTPURL", "ftp://ftp.example/pub/")]
         [InlineData("/FTPURL:ftp.example/pub", "UseFTP", "True")]
         [InlineData("/ProxyURL:http://proxy.example", "ProxyURL", "proxy.example")]
+        [InlineData("/ProxyURL:proxy.example:8080", "ProxyURL", "proxy.example:8080")]
         [InlineData("/ProxyPort:8080", "ProxyPort", "8080")]
         [InlineData("/ProxyUser:joe /ProxyDomain:corp", "ProxyUser", "")]                     // user without password is dropped
         [InlineData("/ProxyUser:joe /ProxyPassword:pw /ProxyDomain:corp", "ProxyDomain", "corp")]
@@ -82,6 +84,13 @@ namespace ImagePal.Tests
         {
             Start(commandLine);
             Assert.Equal(expected, Convert.ToString(Settings.Default[setting]));
+        }
+
+        [Fact]
+        public void SelectCriticalSelectsOnlyCritical()
+        {
+            Start("/Operation:Analyze /SELECTCRITICAL");
+            Assert.Equal(new[] { RecommendationsAnalysis.SelectComponentsOption.Critical }, AppParam.Selections);
         }
 
         [Theory]

@@ -126,8 +126,8 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 
             if (!String.IsNullOrEmpty(SPListFile) && Operation == TR.WorkFlowType.DownloadSoftpaqs)
             {
-                s.Default.DownloadFolder = OrigDownloadFolder;
-                s.Default.UnpackFolder = OrigUnpackFolder;
+                s.Default.DownloadFolder = OrigDownloadFolder ?? s.Default.DownloadFolder;
+                s.Default.UnpackFolder = OrigUnpackFolder ?? s.Default.UnpackFolder;
             }
 
             CfgSettings.Default.Clean();
@@ -444,10 +444,10 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                     // remember /ftp is specified
                     _preferFtp = true;
 
-                    if (tokens.Length == 2)
+                    if (arg.IndexOf("://", StringComparison.Ordinal) < 0)
                     {
                         // the user does not type in the scheme so we add ftp:// - actually, we cannot check the validity of the user input, it will be checked later during real operation
-                        s.Default.FTPURL = "ftp://" + string.Join(string.Empty, (from s in tokens.Skip(1) select s).ToArray());
+                        s.Default.FTPURL = "ftp://" + string.Join(":", (from s in tokens.Skip(1) select s).ToArray());
                     }
                     else if (tokens.Length > 2)
                     {
@@ -465,10 +465,10 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                     // remember /ftp is not specified
                     _preferFtp = false;
 
-                    if (tokens.Length == 2)
+                    if (arg.IndexOf("://", StringComparison.Ordinal) < 0)
                     {
                         // the user does not type in the http:// or https:// so we add https:// - actually, we cannot check the validity of the user input, it will be checked later during real operation
-                        s.Default.HTTPURL2 = "https://" + string.Join(string.Empty, (from s in tokens.Skip(1) select s).ToArray());
+                        s.Default.HTTPURL2 = "https://" + string.Join(":", (from s in tokens.Skip(1) select s).ToArray());
                     }
                     else if (tokens.Length > 2)
                     {
@@ -491,7 +491,9 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                     else if (tokens.Length > 2)
                     {
                         // the user typed in the http:// or https:// so we omit the user's typing
-                        s.Default.ProxyURL = string.Join(string.Empty, (from s in tokens.Skip(2) select s).ToArray()).Substring(2);
+                        string proxyValue = arg.Substring(tokens[0].Length + 1);
+                        int schemeEnd = proxyValue.IndexOf("://", StringComparison.Ordinal);
+                        s.Default.ProxyURL = schemeEnd >= 0 ? proxyValue.Substring(schemeEnd + 3) : proxyValue;
                     }
                 }
                 else
@@ -756,7 +758,10 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
             if (string.IsNullOrEmpty(s.Default.Selection))
             {
                 // if no selection is specified, add it all for safety
-                ParseSelectionAddAll(selOptions, selects);
+                if (Selections == null)
+                {
+                    ParseSelectionAddAll(selOptions, selects);
+                }
             }
             else
             {
