@@ -156,7 +156,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 
                 foreach (var product in productsCopy)
                 {
-                    var pi = SupportedProductList.First(si => si.ProductID == product.ProductID);
+                    var pi = SupportedProductList.FirstOrDefault(si => si.ProductID == product.ProductID);
                     if (pi != null)
                     {
                         product.Name = pi.Name;
@@ -177,10 +177,13 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 							os.OSBranch = osInfo.OSBranch;
                         }
 
-                        osInfo = pi.OSList.FirstOrDefault(oi => oi.SupportedOSID == os.SupportedOSID);
+                        osInfo = pi?.OSList.FirstOrDefault(oi => oi.SupportedOSID == os.SupportedOSID);
                         if (osInfo != null)
                             osInfo.IsSelected = true;
                     }
+
+                    if (pi == null)
+                        continue;
 
                     if (pi.OSList.Count == product.OSList.Count)
                         pi.IsSelected = true;
