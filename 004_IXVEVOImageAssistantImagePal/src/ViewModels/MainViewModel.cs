@@ -1327,6 +1327,10 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                 CheckForUpdatesTimer.Interval = new TimeSpan(0, 0, 1);
                 CheckForUpdatesTimer.Start();
             }
+            if (showCompleteMessageShortly)
+            {
+                return;
+            }
             SupportedPlatformDownload();
             KnowledgeBaseDownload();
             HandleSilentOperations(null);
