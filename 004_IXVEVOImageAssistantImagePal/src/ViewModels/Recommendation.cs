@@ -365,6 +365,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                     KBSoftpaq[] spList = Items.Softpaqs;
                     foreach (var sp in this.Supersedes)
                     {
+                        sp.SetCategorySortOrder();
                         sp.SetIgnoreFromKB(spList, TRBase.WorkFlow);
                     }
                 }
