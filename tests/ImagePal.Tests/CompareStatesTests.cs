@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -129,6 +130,39 @@ namespace ImagePal.Tests
             viewModel.FilterChangedCommand.Execute(null);
 
             Assert.Equal(new[] { 1, 2, 3, 4, 5 }, viewModel.DataView.Cast<DataRowView>().Select(r => (int)r[SupportedPlatforms.ColFamily]).OrderBy(f => f));
+        }
+
+        private class Analysis : RecommendationsAnalysis
+        {
+            public Analysis()
+            {
+                Items = new ObservableCollection<Recommendation>();
+            }
+
+            /// <summary>a recommendation as the analysers write it: its row's compare state, its image and its type</summary>
+            public Recommendation Add(RecommendationType type, CompareResultType imageId)
+            {
+                var table = new DataTable();
+                table.Columns.Add("CompareResultType", typeof(int));
+                table.Columns.Add("Recommendation", typeof(int));
+                var r = new Recommendation(table.Rows.Add((int)imageId, (int)type), RecommendationCategory.Software, "Audio", "1.0") { ImageId = imageId };
+                OnNewRecommendation(r, type);
+                return r;
+            }
+        }
+
+        [Fact]
+        public void SelectingCriticalSelectsEveryCriticalRecommendationAndNoOther()
+        {
+            var analysis = new Analysis();
+            var critical = analysis.Add(RecommendationType.AddCritical, CompareResultType.OnlyInBase);
+            var additional = analysis.Add(RecommendationType.AddCritical, CompareResultType.YellowBang);   // as Recommendations.Add writes it
+            var recommended = analysis.Add(RecommendationType.AddRecommended, CompareResultType.OnlyinSubset);
+
+            analysis.CheckCritical(true);
+
+            Assert.True(critical.IsSelected && additional.IsSelected);
+            Assert.False(recommended.IsSelected);
         }
     }
 }

@@ -76,7 +76,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Controls
                     if (cbItemSelected != null)
                     {
                         cbItemSelected.IsChecked =
-                            ((Recommendation)RecommendationSelector.Items[i]).ImageId == CompareResultType.YellowBang;
+                            RecommendationTypeMethods.IsCritical(((Recommendation)RecommendationSelector.Items[i]).RecommendationType);
                     }
                 }
             }
@@ -235,7 +235,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Controls
 
         public static bool IsCritical(Recommendation r)
         {
-            return r.ImageId == CompareResultType.YellowBang;
+            return RecommendationTypeMethods.IsCritical(r.RecommendationType);
         }
         public static bool IsSoftpaqView(RecommendationsAnalyzeImageViewModel viewModel)
         {

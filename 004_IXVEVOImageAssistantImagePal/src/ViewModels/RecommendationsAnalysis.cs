@@ -381,11 +381,11 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
             bool isChecked = check != null && (bool)check;
             if (check == null)
             {
-                Items.Where(r => IncludeInRecommendations(r) == true && r.ImageId == CompareResultType.YellowBang &&
+                Items.Where(r => IncludeInRecommendations(r) == true && RecommendationTypeMethods.IsCritical(r.RecommendationType) &&
                 ((null == categories) || (categories.Contains(r.CategoryInt)))).
                     ToList().ForEach(r => { if (r.IsSelected == true) isChecked = true; });
             }
-            Items.Where(r => IncludeInRecommendations(r) == true && r.ImageId == CompareResultType.YellowBang && 
+            Items.Where(r => IncludeInRecommendations(r) == true && RecommendationTypeMethods.IsCritical(r.RecommendationType) && 
             ((null == categories) || (categories.Contains(r.CategoryInt)))).
                 ToList().ForEach(r => r.IsSelected = isChecked);
         }

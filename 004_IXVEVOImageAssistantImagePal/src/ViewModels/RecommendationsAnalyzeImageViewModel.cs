@@ -436,7 +436,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
             {
                 if (RecommendationComponentDictionary.TryGetValue(SoftpaqID, out AnalyzeImageSoftpaqViewDictionaryEntry item))
                 {
-                    return item.Items.Any(r => r.ImageId == CompareResultType.YellowBang);
+                    return item.Items.Any(r => RecommendationTypeMethods.IsCritical(r.RecommendationType));
                 }
             }
             return false;
