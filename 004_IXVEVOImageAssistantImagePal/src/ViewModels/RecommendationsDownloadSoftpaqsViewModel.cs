@@ -224,7 +224,10 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                                             spInfo.Append("<br>");
                                         }
 
-                                        spInfo.Remove(spInfo.Length - 4, 4);
+                                        if (spInfo.Length >= 4)
+                                        {
+                                            spInfo.Remove(spInfo.Length - 4, 4);
+                                        }
 
                                         ProcessDownloadedSolutions(Strings.APP_TITLE, Strings.DOWNLOAD_SOFTPAQS, downloadFolder, downloadedSolutions,
                                                                    failedToDownloadSolutions, wfGetSolutions.ViewModel.JobOperation, spInfo.ToString());
