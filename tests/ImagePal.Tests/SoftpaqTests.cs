@@ -26,6 +26,12 @@ namespace ImagePal.Tests
         }
 
         [Fact]
+        public void InstallCommandQuotesAreKept()
+        {
+            Assert.Equal("setup.exe \"a\" \"b\"", IXVEVO.ImageAssistant.ImagePal.ViewModels.Solution.SanitizeInstallCmd("setup.exe \"a\" \"b\""));
+        }
+
+        [Fact]
         public void Filenames()
         {
             string cva, html;

@@ -220,7 +220,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                     }
                     pending = false;
                 }
-                else if (c == '"')
+                if (c == '"')
                 {
                     if (!space)
                     {
