@@ -407,31 +407,31 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
             else if (row.Table.Columns.Contains(COL_ID))
             {
                 sol = new SolutionSoftpaq();
-                sol.Info.Id = (string)row[COL_ID];
+                sol.Info.Id = row[COL_ID] as string;
 
                 if (row.Table.Columns.Contains(COL_NAME))
                 {
-                    sol.Info.Name = (string)row[COL_NAME];
+                    sol.Info.Name = row[COL_NAME] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_CATEGORY))
                 {
-                    sol.Info.Category = (string)row[COL_CATEGORY];
+                    sol.Info.Category = row[COL_CATEGORY] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_VERSION))
                 {
-                    sol.Info.Version = (string)row[COL_VERSION];
+                    sol.Info.Version = row[COL_VERSION] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_VENDOR))
                 {
-                    sol.Info.Vendor = (string)row[COL_VENDOR];
+                    sol.Info.Vendor = row[COL_VENDOR] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_RELEASETYPE))
                 {
-                    sol.Info.ReleaseType = (string)row[COL_RELEASETYPE];
+                    sol.Info.ReleaseType = row[COL_RELEASETYPE] as string;
                     if (!string.IsNullOrEmpty(sol.Info.ReleaseType))
                     {
                         sol.Info.ReleaseType = sol.Info.ReleaseType.Trim();
@@ -452,52 +452,52 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 
                 if (row.Table.Columns.Contains(COL_SSMCOMPLIANT))
                 {
-                    sol.Info.SSMCompliant = (string)row[COL_SSMCOMPLIANT];
+                    sol.Info.SSMCompliant = row[COL_SSMCOMPLIANT] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_DPBCOMPLIANT))
                 {
-                    sol.Info.DPBCompliant = (string)row[COL_DPBCOMPLIANT];
+                    sol.Info.DPBCompliant = row[COL_DPBCOMPLIANT] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_SILENTINSTALL))
                 {
-                    sol.Info.SilentInstall = (string)row[COL_SILENTINSTALL];
+                    sol.Info.SilentInstall = row[COL_SILENTINSTALL] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_URL))
                 {
-                    sol.Info.Url = (string)row[COL_URL];
+                    sol.Info.Url = row[COL_URL] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_RELEASENOTESURL))
                 {
-                    sol.Info.ReleaseNotesUrl = (string)row[COL_RELEASENOTESURL];
+                    sol.Info.ReleaseNotesUrl = row[COL_RELEASENOTESURL] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_CVAURL))
                 {
-                    sol.Info.CvaUrl = (string)row[COL_CVAURL];
+                    sol.Info.CvaUrl = row[COL_CVAURL] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_MD5))
                 {
-                    sol.Info.MD5 = (string)row[COL_MD5];
+                    sol.Info.MD5 = row[COL_MD5] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_SHA256))
                 {
-                    sol.Info.Sha256 = (string)row[COL_SHA256];
+                    sol.Info.Sha256 = row[COL_SHA256] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_SIZE))
                 {
-                    sol.Info.Size = (string)row[COL_SIZE];
+                    sol.Info.Size = row[COL_SIZE] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_DATERELEASED))
                 {
-                    sol.Info.DateReleased = (string)row[COL_DATERELEASED];
+                    sol.Info.DateReleased = row[COL_DATERELEASED] as string;
                 }
 
                 sol.Info.ContentTypes = ContentType.Unknown;
@@ -516,12 +516,12 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 
                 if (row.Table.Columns.Contains(COL_SUPPORTEDLANGS))
                 {
-                    sol.Info.SupportedLanguages = (string)row[COL_SUPPORTEDLANGS];
+                    sol.Info.SupportedLanguages = row[COL_SUPPORTEDLANGS] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_SUPPORTEDOS))
                 {
-                    sol.Info.SupportedOS = (string)row[COL_SUPPORTEDOS];
+                    sol.Info.SupportedOS = row[COL_SUPPORTEDOS] as string;
                 }
 
                 if (row.Table.Columns.Contains(COL_SUPERSEDES) && row[COL_SUPERSEDES] != DBNull.Value)
