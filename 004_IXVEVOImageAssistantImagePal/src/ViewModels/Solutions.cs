@@ -245,6 +245,8 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                 {
                     isSuperseded = (r.ChildTable.TableName == COL_SOLUTIONS_SUPERSEDED) ? true : false;
                     rows = dv.Table.Rows[0].GetChildRows(r);
+                    if (rows.Length == 0)
+                        continue;
 
                     foreach (DataRelation rc in rows[0].Table.ChildRelations)
                     {
