@@ -104,7 +104,13 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
         public string ReferenceText
         {
             get { return _referenceText; }
-            set { Set(() => ReferenceText, ref _referenceText, value); }
+            set
+            {
+                if (value != Strings.BROWSE_ELLIPSIS)
+                {
+                    Set(() => ReferenceText, ref _referenceText, value);
+                }
+            }
         }
 
         public int ReferenceSelectedIndex
