@@ -1945,11 +1945,11 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 
                             if (x.SizeAsInt > y.SizeAsInt)
                             {
-                                return -1 * sortFactor;
+                                return sortFactor;
                             }
                             else
                             {
-                                return sortFactor;
+                                return -1 * sortFactor;
                             }
                         });
                     }

@@ -231,13 +231,13 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
 
             if (enumerable != null && !string.IsNullOrEmpty(SoftpaqSearchString))
             {
-                enumerable = enumerable.Where(x => x.Name.IndexOf(SoftpaqSearchString, 0, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
-                    x.Category.IndexOf(SoftpaqSearchString, 0, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
-                    x.ReleaseType.IndexOf(SoftpaqSearchString, 0, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
-                    x.Vendor.IndexOf(SoftpaqSearchString, 0, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
-                    x.Version.IndexOf(SoftpaqSearchString, 0, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
-                    x.Id.IndexOf(SoftpaqSearchString, 0, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
-                    (x.SupportedProducts != null && x.SupportedProducts.Find(y => y.IndexOf(SoftpaqSearchString, 0, StringComparison.CurrentCultureIgnoreCase) >= 0) != null));
+                enumerable = enumerable.Where(x => x.Name?.IndexOf(SoftpaqSearchString, 0, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
+                    x.Category?.IndexOf(SoftpaqSearchString, 0, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
+                    x.ReleaseType?.IndexOf(SoftpaqSearchString, 0, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
+                    x.Vendor?.IndexOf(SoftpaqSearchString, 0, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
+                    x.Version?.IndexOf(SoftpaqSearchString, 0, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
+                    x.Id?.IndexOf(SoftpaqSearchString, 0, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
+                    (x.SupportedProducts != null && x.SupportedProducts.Find(y => y?.IndexOf(SoftpaqSearchString, 0, StringComparison.CurrentCultureIgnoreCase) >= 0) != null));
             }
 
             return enumerable;
@@ -826,7 +826,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                     }
                     else if (sortColumn.Header.ToString() == Resources.Strings.LIST_HDR_SIZE)
                     {
-                        sortedList.Sort((x, y) => x.SizeAsInt == null && y.SizeAsInt == null ? 0 : (x.SizeAsInt == null ? -1 * sortFactor : (y.SizeAsInt == null ? 1 * sortFactor : ((x.SizeAsInt > y.SizeAsInt) ? -1 * sortFactor : 1 * sortFactor))));
+                        sortedList.Sort((x, y) => x.SizeAsInt == null && y.SizeAsInt == null ? 0 : (x.SizeAsInt == null ? -1 * sortFactor : (y.SizeAsInt == null ? 1 * sortFactor : x.SizeAsInt.Value.CompareTo(y.SizeAsInt.Value) * sortFactor)));
                     }
                     else if (sortColumn.Header.ToString() == Resources.Strings.LIST_HDR_RELEASE_DATE)
                     {
