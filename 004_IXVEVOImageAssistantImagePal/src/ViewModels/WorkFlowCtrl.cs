@@ -216,6 +216,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels {
               } else {
                 lastStatusMsg = "Capturing of 'This Computer' configuration cancelled";
                 Logger.Default.WriteLine(lastStatusMsg);
+                retryCount = maxRetries - 1;
               }
 
               if (!string.IsNullOrEmpty(wnd.LastError)) {
@@ -223,7 +224,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels {
               }
 
               retryCount++;
-              if (xmlOut.IsNull() || (xmlOut.Length == 0 && retryCount < maxRetries)) {
+              if (xmlOut.IsNull() || xmlOut.Length == 0) {
                 Logger.Default.WriteLine($"Capturing this computer failed after {retryCount} tries");
               } else {
                 var xmlString = XmlHelper.RemoveInvalidChars(xmlOut.ToString());
@@ -712,7 +713,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels {
       for (var i = 0; i < xmlTargets.Length; i++) {
         xmlTargets[i].Dispose();
         xmlReferences[i].Dispose();
-        xmlReferencesCDS[i].Dispose();
+        xmlReferencesCDS[i]?.Dispose();
       }
 
       AnalysisEnd();
