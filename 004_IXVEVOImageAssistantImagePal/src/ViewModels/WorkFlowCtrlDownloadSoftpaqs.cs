@@ -23,6 +23,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
     public class WorkFlowCtrlDownloadSoftpaqs : WorkFlowCtrl
     {
         private string _baseSourceText;
+        private bool _analysisStarted;
         
         public WorkFlowCtrlDownloadSoftpaqs(Views.MainWindow mainWnd) : base(WorkFlowType.DownloadSoftpaqs, mainWnd)
         {
@@ -95,6 +96,8 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
         {
             WfDownloadSoftpaqsViewModel _wfDownloadSoftpaqsViewModel;
             ExtendedRecommendations remItem;
+            if (dlMsg.IsFirst)
+                _analysisStarted = false;
             
             if (dlMsg.Request.XmlReference == null || dlMsg.Request.XmlTarget == null)
             {
@@ -103,9 +106,11 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
                         if (!((Properties.Settings.Default.UseLocalRef == true) && Properties.Settings.Default.UseLocalKB == true))
                             if (dlMsg.IsFirst) PopupMsg.Show(Strings.ERR_INTERNET_CONNECTION_REQUIRED, Strings.APP_TITLE, MessageBoxButton.OK, MessageBoxImage.Asterisk, ExitCodeType.NoInternetConnection);
                 }
+                if (dlMsg.IsLast && _analysisStarted)
+                    FinishAnalysis((WfDownloadSoftpaqsViewModel)this.WorkflowViewModel);
                 return;
             }
-            if (dlMsg.IsFirst)
+            if (!_analysisStarted)
             {                
                 foreach (TRConfiguration.Info info in TRConfiguration.Sources)
                 {
@@ -123,10 +128,11 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
             
             AdvisoriesViewModel.Advisories.MergeDT = true;
             _wfDownloadSoftpaqsViewModel = (WfDownloadSoftpaqsViewModel)this.WorkflowViewModel;
-            if(dlMsg.IsFirst)
+            if(!_analysisStarted)
             {
                 _wfDownloadSoftpaqsViewModel.RecommendationsList = new List<ExtendedRecommendations>();
                 AdvisoriesViewModel.Advisories.MergeDT = false;
+                _analysisStarted = true;
                 
             }
             SetTabsVisibility(Visibility.Collapsed, SummaryViewModel);
@@ -137,19 +143,24 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
             
             if (dlMsg.IsLast)
             {                
-                foreach (ExtendedRecommendations item in _wfDownloadSoftpaqsViewModel.RecommendationsList)
-                {
-                    _wfDownloadSoftpaqsViewModel.AddRecommendationsToUpdatesList(item);
-                }
-                RecommendationsViewModel.SetRecommendationTabVisibility(true);                
-                AdvisoriesViewModel.SetDisplayData();
-                Solutions.Downloaded += _wfDownloadSoftpaqsViewModel.Solutions_Downloaded;
-                SetTabsVisibility(Visibility.Collapsed, SummaryViewModel);
-                SummaryViewModel.IsSelected = false;
-                RecommendationsViewModel.IsSelected = true;
-                OnCollapsed();
-                AnalysisEnd();
+                FinishAnalysis(_wfDownloadSoftpaqsViewModel);
             }
+        }
+
+        private void FinishAnalysis(WfDownloadSoftpaqsViewModel wfDownloadSoftpaqsViewModel)
+        {
+            foreach (ExtendedRecommendations item in wfDownloadSoftpaqsViewModel.RecommendationsList)
+            {
+                wfDownloadSoftpaqsViewModel.AddRecommendationsToUpdatesList(item);
+            }
+            RecommendationsViewModel.SetRecommendationTabVisibility(true);                
+            AdvisoriesViewModel.SetDisplayData();
+            Solutions.Downloaded += wfDownloadSoftpaqsViewModel.Solutions_Downloaded;
+            SetTabsVisibility(Visibility.Collapsed, SummaryViewModel);
+            SummaryViewModel.IsSelected = false;
+            RecommendationsViewModel.IsSelected = true;
+            OnCollapsed();
+            AnalysisEnd();
         }
 
         public override string DefaultReportName()
