@@ -40,7 +40,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Reports
             if (solIdLink == null)
                 WriteLine(solId);
             else
-                // 149163 - Update HTML report when user selects multiple SoftPaqs
+                // Update HTML report when user selects multiple SoftPaqs
                 WriteLink(solId, solIdLink);
             TableCellEnd(false);
             TableCell(compsHTML, false, false);
@@ -56,7 +56,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Reports
                 TableCellEnd(false);
             }
             else
-                TableCell(string.Empty, false, true);    // 149591 - HPIA generated report changes (210b) issue 5 - item 17
+                TableCell(string.Empty, false, true);
         }
 
         // When the Download solution tab executes, it creates a summary of what SoftPaqs were downloaded. The DisplayTheReport function is called to display that summary.
@@ -94,10 +94,10 @@ namespace IXVEVO.ImageAssistant.ImagePal.Reports
                         {
                             if (compsHTML.Length > 0)
                                 compsHTML.Append(ReportHTML.NEW_LINE);
-                            // 219997 - Make sure embedded '\n' get handled correctly.
+                            // Make sure embedded '\n' get handled correctly.
                             compsHTML.Append(HttpUtility.HtmlEncode(comp));
                         }
-                        // 131851 - Html control error CA_payload error in the html reporting.
+                        // Html control error CA_payload error in the html reporting.
                         if (compsHTML.Length > 0 && sol.TheRecommendation != null)
                         {
                             TableRowStart(ref nRow);

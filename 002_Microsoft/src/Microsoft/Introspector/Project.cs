@@ -1380,7 +1380,7 @@ namespace Microsoft.Introspector
                         foreach (Construct construct in constructs)
                         {
                             Node constructorTarget;
-                            if (construct.Type == assignment.Target.Type)  //DEVDIV - 482788, HotFix252
+                            if (construct.Type == assignment.Target.Type)
                             {
                                 constructorTarget = assignment.Target;
                             }
