@@ -286,13 +286,13 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels {
             throw new Exception(Strings.APP_MSG_HPDOTCOM_CONFIGNOTFOUND);
           }
           if (Settings.Default.UseLocalRef) {
-            imageRefKey.LocalFilePaths(out var dt5, out var cds5);
-            if (File.Exists(cds5)) {
-              xmlReferenceCDS = new StreamReader(cds5);
+            imageRefKey.LocalFilePaths(out var localRefFile, out var localRefCdsFile);
+            if (File.Exists(localRefCdsFile)) {
+              xmlReferenceCDS = new StreamReader(localRefCdsFile);
             }
 
             OperationStatusMessage.Send(SubOperationType.DownloadReferenceFile, LastOperationStatusType.Success, lastStatusMsg, this);
-            return new StreamReader(dt5);
+            return new StreamReader(localRefFile);
           }
           using (var wnd = new HPRefDownloadProgressWnd(title, imageRefKey, RequestParam)) {
             wnd.Owner = MainWnd;
