@@ -789,7 +789,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.ViewModels
             {
                 if (sortColumn.SortDirection != null)
                 {
-                    ListSortDirection col_dir = (ListSortDirection)(ListSortDirection)sortColumn.SortDirection;
+                    ListSortDirection col_dir = (ListSortDirection)sortColumn.SortDirection;
                     int sortFactor = col_dir == ListSortDirection.Ascending ? 1 : -1;
 
                     if (sortColumn.Header.ToString() == Resources.Strings.LIST_HDR_NAME)
