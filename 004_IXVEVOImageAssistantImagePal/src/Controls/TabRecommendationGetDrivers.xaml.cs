@@ -82,7 +82,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Controls
                     foreach (var col in DGUpdateAllSoftpaqs.Columns)
                     {
                         // Don't save if the displayIndex is -1, this is a sentinel value used to skip saving it.
-                        if (col.DisplayIndex == -1)
+                        if (col.DisplayIndex == Constants.IndexOfUnaddedDataGridColumn)
                         {
                             break;
                         }
@@ -115,7 +115,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Controls
                     for (int i = 0; i < manageUpdateSettings.ColumnSettings.Count; ++i)
                     {
                         // Don't load any column if the displayIndex is -1, this is a sentinel value.
-                        if (manageUpdateSettings.ColumnSettings.ElementAt(i).DisplayIndex == -1)
+                        if (manageUpdateSettings.ColumnSettings.ElementAt(i).DisplayIndex == Constants.IndexOfUnaddedDataGridColumn)
                         {
                             break;
                         }

@@ -73,7 +73,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Controls
                 setting.ColumnSettings.Clear();
                 foreach (var column in DGUpdateAllSoftpaqs.Columns)
                 {
-                    if (column.DisplayIndex == -1)
+                    if (column.DisplayIndex == Constants.IndexOfUnaddedDataGridColumn)
                     {
                         break;
                     }
@@ -102,7 +102,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Controls
                 {
                     for (int index = 0; index < setting.ColumnSettings.Count; index++)
                     {
-                        if (setting.ColumnSettings.ElementAt(index).DisplayIndex == -1)
+                        if (setting.ColumnSettings.ElementAt(index).DisplayIndex == Constants.IndexOfUnaddedDataGridColumn)
                         {
                             break;
                         }
