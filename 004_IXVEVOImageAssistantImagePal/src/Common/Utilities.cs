@@ -162,7 +162,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
         {
             if (refStringBuilder != null)
             {
-                if (refStringBuilder.Length < 8388608)
+                if (refStringBuilder.Length < XmlHelper.ChunkSize)
                 {
                     return ToMemoryStreamReader(refStringBuilder);
                 }
@@ -190,19 +190,19 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
         private static void WriteStringBuilderByChunks(StringBuilder stringBuilder, IO.FileStream fileStream)
         {
             var j = 0;
-            var chunks = stringBuilder.Length / 8388608;
-            var chunkRemaining = stringBuilder.Length % 8388608;
+            var chunks = stringBuilder.Length / XmlHelper.ChunkSize;
+            var chunkRemaining = stringBuilder.Length % XmlHelper.ChunkSize;
             string tmpString;
             for (; j < chunks; j++)
             {
-                tmpString = stringBuilder.ToString(j * 8388608, 8388608);
+                tmpString = stringBuilder.ToString(j * XmlHelper.ChunkSize, XmlHelper.ChunkSize);
                 var tmpSource = System.Text.Encoding.Unicode.GetBytes(tmpString);
                 fileStream.Write(tmpSource, 0, tmpSource.Length);
             }
 
             if (chunkRemaining > 0)
             {
-                tmpString = stringBuilder.ToString(j * 8388608, chunkRemaining);
+                tmpString = stringBuilder.ToString(j * XmlHelper.ChunkSize, chunkRemaining);
                 var tmpSource = System.Text.Encoding.Unicode.GetBytes(tmpString);
                 fileStream.Write(tmpSource, 0, tmpSource.Length);
             }
