@@ -29,7 +29,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Views
             InitializeComponent();
             var locator = ViewModelLocator.Locator;
             DataContext = locator.NoninteractiveProgressWindowViewModel;
-            ProgressBarControl.Maximum = 100;
+            ProgressBarControl.Maximum = NoninteractiveProgressWindowViewModel.Maximum;
 
             this.SourceInitialized += new System.EventHandler(DisableCloseWindow);
         }
