@@ -57,7 +57,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
                         }
                         if (!string.IsNullOrEmpty(LatestBCUSoftpaqUrl)) {
                             using (FileStream writer = new FileStream(Path.Combine(DownloadFolder, Path.GetFileName(LatestBCUSoftpaqUrl)), FileMode.Create)) {
-                                if (!webDownloadJob.Download(LatestBCUSoftpaqUrl, writer, 100)) {
+                                if (!webDownloadJob.Download(LatestBCUSoftpaqUrl, writer, WebDownloadJob.DOWNLOAD_PROGRESS_COUNT)) {
                                     LastError = $"Failed to download BCU softpaq '{LatestBCUSoftpaqUrl}'.";
                                     Logger.Default.Error(LastError);
                                 }
@@ -118,7 +118,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
             if (!string.IsNullOrEmpty(BCUVersionsFileURL)) {
                 string tempFile = Path.GetTempFileName();
                 using (FileStream writer = new FileStream(tempFile, FileMode.Create)) {
-                    if (!webDownloadJob.Download(BCUVersionsFileURL, writer, 100)) {
+                    if (!webDownloadJob.Download(BCUVersionsFileURL, writer, WebDownloadJob.DOWNLOAD_PROGRESS_COUNT)) {
                         LastError = $"Failed to download BCU versions web page '{BCUVersionsFileURL}'.";
                         Logger.Default.Error(LastError);
                     }

@@ -159,7 +159,7 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common
                         using (Stream stream = Job.GetResponseStream())
                         {
                             _outXml = new StringBuilder();
-                            DownloadText(stream, _outXml, ref progressPercent, Settings.Default.HPSign, 100);
+                            DownloadText(stream, _outXml, ref progressPercent, Settings.Default.HPSign, DOWNLOAD_PROGRESS_COUNT);
                         }
 
                         Parse();
