@@ -103,6 +103,32 @@ namespace ImagePal.Tests
             Assert.Equal(2, bios.DT.Rows.Count);
         }
 
+        [Fact]
+        public void AnAntiSpywareThatIsOffMakesTheSecurityResultAnError()
+        {
+            TRServiceEx.Init();
+            string capture = "<ImagePal><SystemInfo>" +
+                "<Firewall><Name>Windows Firewall</Name><State>On</State></Firewall>" +
+                "<AntiVirus><Name>Defender</Name><State>On</State><Timestamp></Timestamp><Status>Up-to-date</Status></AntiVirus>" +
+                "<AntiSpyware><Name>Defender</Name><State>Off</State><Status>Up-to-date</Status></AntiSpyware>" +
+                "</SystemInfo></ImagePal>";
+            var security = new TRSecurityCenter();
+            string error;
+            bool errorInTarget;
+
+            Assert.True(security.Compare(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(capture))), new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(capture))),
+                out error, out errorInTarget), error);
+            try
+            {
+                security.GetSummary(WorkFlowType.AnalyzeImage);
+            }
+            catch (TypeLoadException)
+            {
+                // the report rows, written after the result is set, take their colours from WPF, which Mono lacks
+            }
+            Assert.Equal(CompareResultOverallType.Error, security.OverallResult);
+        }
+
         private class PlatformsService : ISupportedPlatformsService
         {
             public void Download(WebDownloadJob job)

@@ -186,14 +186,15 @@ namespace IXVEVO.ImageAssistant.ImagePal.Common.TR
                     if (result.Length == 0)
                     {
                         sd.AntiSpywareStateAndStatus = Strings.OFF;
-                        if (this.OverallResult < CompareResultOverallType.Error)
-                        {
-                            this.OverallResult = CompareResultOverallType.Error;
-                        }
                     }
                     else
                     {
                         sd.AntiSpywareStateAndStatus = Strings.OFF + ", " + result[0][@"Status"]?.ToString();
+                    }
+
+                    if (this.OverallResult < CompareResultOverallType.Error)
+                    {
+                        this.OverallResult = CompareResultOverallType.Error;
                     }
                 }
                 else
