@@ -53,9 +53,14 @@ namespace ImagePal.Tests
                    "</DriverDate><DriverVersion>" + version + "</DriverVersion></Device>";
         }
 
+        private static StreamReader Reader(string xml)
+        {
+            return new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(xml)));
+        }
+
         private static StreamReader Capture(params string[] devices)
         {
-            return new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes("<ImagePal><Devices>" + string.Concat(devices) + "</Devices></ImagePal>")));
+            return Reader("<ImagePal><Devices>" + string.Concat(devices) + "</Devices></ImagePal>");
         }
 
         private static string Only(Action<CompareFilter> select)
@@ -98,7 +103,7 @@ namespace ImagePal.Tests
             string error;
             bool errorInTarget;
 
-            Assert.True(bios.Compare(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(settings))), new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(settings))),
+            Assert.True(bios.Compare(Reader(settings), Reader(settings),
                 out error, out errorInTarget), error);
             Assert.Equal(2, bios.DT.Rows.Count);
         }
@@ -116,7 +121,7 @@ namespace ImagePal.Tests
             string error;
             bool errorInTarget;
 
-            Assert.True(security.Compare(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(capture))), new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(capture))),
+            Assert.True(security.Compare(Reader(capture), Reader(capture),
                 out error, out errorInTarget), error);
             try
             {
